@@ -84,6 +84,19 @@ namespace MagSlide
         sealed class FarCache { public nint Ptr; public UnityEngine.Object Obj; public Magazine Mag; }
         static readonly FarCache _left = new FarCache(), _right = new FarCache();
 
+        // A mag under the hand's far hover may be force-pulled: its pull time is refreshed while it
+        // stays there, so OnAttach can tell its landing from a plain grab.
+        static void Check(Hand hand, FarCache c)
+        {
+            HandReciever far = hand == null ? null : hand.farHoveringReciever;
+            if (far == null) { c.Ptr = System.IntPtr.Zero; c.Obj = null; c.Mag = null; return; }
+            if (far.Pointer != c.Ptr) { c.Ptr = far.Pointer; c.Obj = far; c.Mag = far.GetComponentInParent<Magazine>(); }
+            AmmoPlug plug = c.Mag == null ? null : c.Mag.magazinePlug;
+            if (plug == null) return;
+            if (_pulledAt.Count > 32) Prune(_pulledAt, FlightWindow);
+            _pulledAt[plug.GetInstanceID()] = UnityEngine.Time.unscaledTime;
+        }
+
         internal static void Scan()
         {
             // Each hand is wrapped separately, so a failure on the left hand still lets the right

@@ -687,6 +687,84 @@ namespace MagSlide
             return holding;
         }
 
+        // drop the hand's joints that tie it to this mag's body; returns how many went
+        internal static int DropDoomedMagJoints(Hand hand, Magazine mag)
+        {
+            int n = 0;
+            try
+            {
+                Rigidbody rb = mag.GetComponent<Rigidbody>();
+                ConfigurableJoint[] js = hand.GetComponents<ConfigurableJoint>();
+                for (int i = 0; rb != null && i < js.Length; i++)
+                {
+                    Rigidbody cb = js[i].connectedBody;
+                    if (cb == null || cb.Pointer != rb.Pointer) continue;
+                    if (hand.joint != null && hand.joint.Pointer == js[i].Pointer) hand.joint = null;
+                    UnityEngine.Object.Destroy(js[i]);
+                    n++;
+                }
+            }
+            catch { }
+            return n;
+        }
+
+        // make every hand on the mag's grips let go, except the given one; returns how many did
+        internal static int LetGoOf(Magazine mag, nint except)
+        {
+            int n = 0;
+            if (mag == null) return 0;
+            Il2CppArrayBase<Grip> grips = mag.GetComponentsInChildren<Grip>(true);
+            for (int i = 0; grips != null && i < grips.Length; i++)
+            {
+                Hand h = null;
+                try { h = grips[i].GetHand(); } catch { }
+                if (h == null || h.Pointer == except) continue;
+                try { grips[i].ForceDetach(h); n++; } catch { }
+            }
+            return n;
+        }
+
+        // a local hand other than the given one is on this grip
+        internal static bool OtherHandOn(Grip grip, nint hand)
+        {
+            Hand l = Player.LeftHand, r = Player.RightHand;
+            return (l != null && l.Pointer != hand && HandOnGrip(l, grip)) || (r != null && r.Pointer != hand && HandOnGrip(r, grip));
+        }
+
+        // the mag grip's target for this hand follows the mag's own grip as the mag rides out
+        internal static void RideProxyTarget(Hand hand, Grip proxy, Magazine mag, Rigidbody gunRb)
+        {
+            try
+            {
+                Transform t = mag.grip.targetTransform;
+                proxy.SetTargetInWorld(hand, t.position, t.rotation);
+            }
+            catch { }
+        }
+
+        // lock the kept hand in place on the gun: its joint's angular axes locked, the values
+        // before saved for ReleaseLock
+        internal static void HoldLock(Well w, Hand hand, InteractableHost host, Rigidbody gunRb, float now)
+        {
+            nint p = PtrOf(hand);
+            if (p == IntPtr.Zero || LockOf(p) != null) return;
+            HandLock lk = new HandLock { Hand = p, W = w };
+            try
+            {
+                ConfigurableJoint j = hand.joint;
+                if (j != null)
+                {
+                    lk.Joint = j; lk.JointPtr = j.Pointer; lk.JointSeenAt = now;
+                    lk.AX = j.angularXMotion; lk.AY = j.angularYMotion; lk.AZ = j.angularZMotion;
+                    j.angularXMotion = j.angularYMotion = j.angularZMotion = ConfigurableJointMotion.Locked;
+                    lk.JointLocked = true;
+                }
+            }
+            catch { }
+            _locks.Add(lk);
+            if (L.Tracing && w != null) L.T($"LOCK     '{Names.Of(w.Socket)}' hand locked in place");
+        }
+
         // hover the given grip with this empty hand and grab it
         internal static bool VanillaGrab(Hand hand, Grip grip)
         {

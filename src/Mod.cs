@@ -15,6 +15,8 @@ using BoneLib;
 using BoneLib.Notifications;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(MagSlide.Mod), MagSlide.Mod.Title, MagSlide.Mod.Version)]
+
 namespace MagSlide;
 
 public class Mod : MelonMod

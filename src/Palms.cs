@@ -2726,6 +2726,101 @@ namespace MagSlide
             }
         }
 
+        // Ends a palm: it leaves the list, the spare gets its own body back, and with drop it is
+        // kept clear of the hand it falls from.
+        private static void Forget(Palm p, string why, bool drop)
+        {
+            if (p == null || !_palms.Remove(p)) return;
+            try
+            {
+                if (p.SpareRb != null)
+                {
+                    p.SpareRb.isKinematic = p.WasKinematic;
+                    p.SpareRb.detectCollisions = p.WasDetect;
+                    p.SpareRb.interpolation = p.WasInterp;
+                }
+            }
+            catch { }
+            if (drop) ClearOfHand(p);
+            if (why != null && L.Tracing) L.T("PALM     '" + Names.Of(p.Spare) + "' let go: " + why);
+        }
+
+        // The ammo pouches in the level.
+        private static InventoryAmmoReceiver[] FindPouches() => UnityEngine.Object.FindObjectsOfType<InventoryAmmoReceiver>();
+
+        // The solid colliders of a mag's body.
+        private static void MagSolids(Magazine mag, Rigidbody rb, List<Collider> into)
+        {
+            if (mag == null) return;
+            AddSolids(into, Grips.SolidColliders(rb != null ? rb.transform : mag.transform));
+        }
+
+        // Whether the fingers hold this palm's spare (Fingers Hold Spare, with the hand drawing hook).
+        private static bool Seats(Palm p)
+        {
+            return HandHookOk && (Prefs.PalmFingers == null || Prefs.PalmFingers.Value) && p != null && p.Hand != null && p.Hand.Animator != null;
+        }
+
+        // The spare ignores the gun the main mag goes into (the gun held in either hand) while on
+        // its way, and gets it back with on false.
+        private static void IgnoreGunOnTheWay(Magazine main, Collider[] spareCols, Hand hand, bool on)
+        {
+            if (spareCols == null || spareCols.Length == 0) return;
+            foreach (Hand h in new[] { BoneLib.Player.LeftHand, BoneLib.Player.RightHand })
+            {
+                try
+                {
+                    GameObject go = h == null ? null : h.m_CurrentAttachedGO;
+                    Gun gun = go == null ? null : go.GetComponentInParent<Gun>();
+                    if (gun != null) Grips.Pairs(spareCols, Grips.SolidColliders(gun.transform), on);
+                }
+                catch { }
+            }
+        }
+
+        // A grab by the hand that palms a spare, on the spare itself, is the game re-attaching it:
+        // refused while the palm holds it.
+        internal static bool VetoGrab(Grip grip, Hand hand)
+        {
+            if (grip == null || hand == null) return false;
+            for (int i = 0; i < _palms.Count; i++)
+            {
+                Palm p = _palms[i];
+                if (p.Spare != null && p.HandPtr == hand.Pointer && grip.transform.IsChildOf(p.Spare.transform)) return true;
+            }
+            return false;
+        }
+
+        // One hand's look for a spare: a hand holding a loose mag, not palming yet, palms another
+        // loose mag touched to it within Palm Touch Range; touched to a pouch, it asks the pouch.
+        private static void Scan(Hand hand, bool left, float now)
+        {
+            if (hand == null || Prefs.Palm == null || !Prefs.Palm.Value) return;
+            for (int i = 0; i < _palms.Count; i++) if (_palms[i].HandPtr == hand.Pointer) return;
+            GameObject go = hand.m_CurrentAttachedGO;
+            Magazine main = go == null ? null : go.GetComponentInParent<Magazine>();
+            if (main == null || main.isMagazineInserted) return;
+            InteractableHost mainHost = main.magazinePlug == null ? null : main.magazinePlug.host;
+            Rigidbody mainRb = main.GetComponent<Rigidbody>();
+            if (mainRb == null || !BoxOf(main, out Box mb)) return;
+            Vector3 mainAt = main.transform.TransformPoint(mb.Center);
+            float reach = Prefs.PalmReach == null ? 0.03f : Prefs.PalmReach.Value;
+            foreach (Magazine spare in UnityEngine.Object.FindObjectsOfType<Magazine>())
+            {
+                if (spare == null || spare.Pointer == main.Pointer || !BoxOf(spare, out Box sb)) continue;
+                Vector3 spareAt = spare.transform.TransformPoint(sb.Center);
+                float gap = Vector3.Distance(spareAt, mainAt) - mb.HalfSide - sb.HalfSide;
+                if (gap > reach) continue;
+                Rigidbody srb = spare.GetComponent<Rigidbody>();
+                if (srb == null || CanTake(spare, srb, hand) != null) continue;
+                if (Take(hand, left, main, mainHost, mainRb, spare, srb, mb, (spareAt + mainAt) * 0.5f, now)) return;
+            }
+            if (!PouchOn || _pouchReq != null) return;
+            _pouches ??= FindPouches();
+            InventoryAmmoReceiver pouch = NearestPouch(mainAt, out float dist);
+            if (pouch != null && dist <= PouchReach) Ask(hand, left, main, mainHost, mainRb, mb, pouch, now);
+        }
+
         private static void Dropped(Palm p, string why)
         {
             // A pouch spare near a pouch goes back in and does not count as a drop.

@@ -549,6 +549,137 @@ internal static partial class Rails
         Consider(w);
     }
 
+    /// <summary>
+    /// One physics step of a well's rail: the ride ends when the mag is gone, seated by the game,
+    /// off the line or pulled back out; otherwise the mag is steered along the line, eased onto
+    /// it, held at its stick point, buzzed as it slides, and clicked in at CompleteAt.
+    /// </summary>
+    private static void TickRail(Well w)
+    {
+        Rail rail = w.Rail;
+        AmmoPlug plug = rail.Plug;
+        try
+        {
+            if (rail.Mag == null || plug == null || !rail.Mag.gameObject.activeInHierarchy)
+            {
+                Release(w, "the mag is gone");
+                return;
+            }
+            if (rail.Mag.isMagazineInserted)
+            {
+                Release(w, "the game seated the mag", HandRestoreDelay);
+                return;
+            }
+        }
+        catch
+        {
+            Release(w, "the mag is gone");
+            return;
+        }
+        bool held = Grips.HeldLocally(plug);
+        if (held)
+            rail.EverHeld = true;
+        if (DropForNewMag(w, rail))
+            return;
+        PassThroughHeld(rail);
+        RefreshGunHand(w, rail);
+        if (rail.HandRestoreAt > 0f && Now >= rail.HandRestoreAt)
+            FinishHandRestore(rail);
+        // The ease onto the centreline runs first; when it ends the soft joint is swapped for a
+        // hard one.
+        if (rail.Settling && StepEase(w, rail, held) && !Land(w, rail))
+        {
+            Release(w, "the slide joint could not be rebuilt");
+            return;
+        }
+        HoldRotation(w, rail);
+        if (!HoldLine(w, rail, held, out float t, out float latErr))
+        {
+            Release(w, $"left the line ({latErr * 1000f:F0} mm off)", OldMagClear);
+            Stats.Breakouts++;
+            return;
+        }
+
+        float complete = CompleteAt(w);
+        float speed = rail.LastT == t ? 0f : (t - rail.LastT) / Mathf.Max(RealStep, 0.0001f);
+        rail.LastT = t;
+        if (t > rail.PeakT)
+            rail.PeakT = t;
+
+        // Backed out past the bottom of the rail: the mag is free again for a moment.
+        if (t < rail.Bottom)
+        {
+            Release(w, $"pulled out (t={t:F3})", rail.FromEject ? OldMagClear : 0f);
+            SetCooldown(plug, Now + RelatchCooldown);
+            if (rail.FromEject) Stats.SlidOut++;
+            else Stats.PulledOff++;
+            return;
+        }
+        // Re-armed once pulled back far enough from the click.
+        if (!rail.Armed && t < complete - 0.015f)
+            rail.Armed = true;
+
+        // The stick point: the stop holds until the push on it is hard enough, or the mag is let
+        // go past it.
+        if (rail.Snag && !rail.SnagPassed)
+        {
+            SnagLimit(w, rail);
+            if (t >= rail.SnagT - SnagNear)
+            {
+                if (!rail.SnagHit) { rail.SnagHit = true; Stats.Stuck++; }
+                float push = AxialForce(w, rail);
+                if (held && (push >= SnagSlapForce || speed >= SnagSlapSpeed || push >= HeldForcePass))
+                    PassSnag(w, rail, "pushed through", false);
+                else if (held && Now >= rail.NextSnagBuzz)
+                {
+                    rail.NextSnagBuzz = Now + SnagBuzzEvery;
+                    Send(Grips.HandOf(plug), 0.01f, 60f, 0.15f);
+                }
+            }
+        }
+        DriveHome(w, rail, held, t);
+        if (rail.GentleOut && !held)
+            GentleSlideOut(w, rail);
+
+        // The comb clacking: faster taps at higher speed, while the slide vibration is on.
+        float axial = Mathf.Abs(speed);
+        if (held && Prefs.Vibrate != null && Prefs.Vibrate.Value && axial >= VibeMinSpeed && Now >= rail.NextBuzz)
+        {
+            float k = Mathf.Clamp01(axial / VibeFullSpeed);
+            rail.NextBuzz = Now + VibeEvery / Mathf.Max(k, 0.1f);
+            Send(Grips.HandOf(plug), 0.01f, 160f, Prefs.VibeStrength.Value * k);
+        }
+
+        // The click.
+        if (rail.Armed && t >= complete && (!rail.Snag || rail.SnagPassed))
+        {
+            Hand magHand = Grips.HandOf(plug);
+            AmmoSocket socket = w.Socket;
+            if (rail.Shell)
+            {
+                ShellHome(w, rail, plug, socket, magHand, "clicked in");
+                return;
+            }
+            Wells.NoteClick(w, plug, held);
+            Release(w, $"clicked in after {(Now - rail.LatchTime) * 1000f:F0}ms", HandRestoreDelay);
+            w.OurInsertAt = Now;
+            Stats.Loaded++;
+            try { plug.ForceInSocket(socket); }
+            catch { }
+            Thunk(magHand, Grips.GunHand(w));
+            return;
+        }
+        // At rest deep in the well and let go: the parking brake holds it there.
+        if (!held && !rail.Parked && Now >= rail.NoParkUntil && t > complete - StallWindowFor(w)
+            && Mathf.Abs(speed) < ParkSpeed && Now - rail.LatchTime > ParkMinAge)
+            Park(rail, w.GunRb.transform, t, "at rest");
+        else if (held && rail.Parked)
+        {
+            rail.Parked = false;
+            try { rail.Joint.xMotion = ConfigurableJointMotion.Free; } catch { }
+        }
+    }
+
     internal static void RequestFree(AmmoPlug plug)
     {
         try

@@ -102,6 +102,15 @@ namespace MagSlide
         internal static void MarkDirty() => _dirty = true;
 
         /// <summary>
+        /// The known wells as an array, rebuilt from the map only after a change.
+        /// </summary>
+        internal static Well[] Snapshot()
+        {
+            if (_dirty) { _snapshot = new List<Well>(_map.Values).ToArray(); _dirty = false; }
+            return _snapshot;
+        }
+
+        /// <summary>
         /// Runs act on every known well, one at a time.
         /// </summary>
         internal static void ForEachRecord(Action<Well> act)
@@ -1676,6 +1685,127 @@ namespace MagSlide
             catch { }
         }
 
+        //  Each step, per well: the capture trigger is on while the well is free to catch and off while
+        //  a rail rides it; a stale capture is aged out; a new seat arms the let-go window and the
+        //  grab-back; a kept hand is ticked, or handed the mag when it came out.
+        internal static void ManageTrigger(Well w)
+        {
+            float now = Rails.Now;
+            if (w.HasGeom && !w.ForeignSystem && !w.FallbackNative)
+                SetTrigger(w, w.Rail == null, EngagedRadius(w));
+            if (w.PlugCaptured && (now - w.CapturedAt > CapturedMaxAge || (w.CapturedIdleSince > 0f && now - w.CapturedIdleSince > CapturedIdleClear)))
+                w.PlugCaptured = false;
+            Plug locked = null;
+            try { locked = ((Socket)w.Socket).LockedPlug; } catch { }
+            if (locked != null && !w.WasLocked)
+            {
+                w.LetGoUntil = now + LetGoAfterSeat;
+                if (RegrabOn && w.RegrabRefusedPtr != locked.Pointer) TryArmRegrab(w, locked, locked.Pointer);
+            }
+            else if (locked == null && w.WasLocked)
+            {
+                DisarmRegrab(w);
+                RestoreHost(w);
+            }
+            w.WasLocked = locked != null;
+            if (w.KeptHand != IntPtr.Zero)
+            {
+                if (locked == null) KeepToEject(w);
+                else TickKeep(w, now);
+            }
+        }
+
+        //  A hand grabbed a mag that sits in a well: in the moment after its click, with no keep on
+        //  it, the hand is made to let go so the fresh mag is not pulled straight back out.
+        internal static void NoteGrabOnSeated(AmmoPlug plug, Hand hand)
+        {
+            AmmoSocket s = plug == null || plug._lastSocket == null ? null : plug._lastSocket.TryCast<AmmoSocket>();
+            Well w = s == null ? null : Get(s);
+            if (w == null || hand == null || w.KeptHand == hand.Pointer) return;
+            if (Rails.Now < w.LetGoUntil) LetGo(w);
+        }
+
+        //  A force pull by this hand: a grab confirmed soon after is the pull landing, not a grab
+        //  of a seated mag.
+        internal static void OnForcePull(ForcePullGrip pull, Hand hand)
+        {
+            if (pull == null || hand == null) return;
+            Magazine mag = pull.GetComponentInParent<Magazine>();
+            _pullHand = hand.Pointer;
+            _pullMag = mag == null ? IntPtr.Zero : mag.Pointer;
+            _pullAt = Time.unscaledTime;
+            if (L.Tracing && Time.unscaledTime >= _nextPullLog) { _nextPullLog = Time.unscaledTime + 1f; L.T($"PULL     force pull of '{Names.Of(pull)}'"); }
+        }
+
+        //  A grab of an armed well's loaded mag: the hand is taken into the well's mag grip hold
+        //  instead of pulling the mag out.
+        internal static void OnGrabConfirm(Grip grip, Hand hand)
+        {
+            if (grip == null || hand == null || !RegrabOn) return;
+            float now = Time.unscaledTime;
+            for (int i = 0; i < _regrab.Count; i++)
+            {
+                Well w = _regrab[i];
+                Magazine mag = SeatedMag(w, out AmmoPlug plug);
+                if (mag == null || plug == null || plug.Pointer != w.RegrabPlugPtr || mag.grip == null || mag.grip.Pointer != grip.Pointer) continue;
+                // The landing of a force pull on this mag is a pull, not a grab-back.
+                if (_pullHand == hand.Pointer && _pullMag == mag.Pointer && now - _pullAt < PullWindow) return;
+                if (!Grips.IsLocalHand(hand) || w.KeptHand != IntPtr.Zero) return;
+                w.KeepProxy = true;
+                w.KeptProxy = w.RegrabProxy;
+                w.KeptPlug = plug;
+                w.KeptPlugPtr = plug.Pointer;
+                w.KeptMag = mag;
+                w.KeptRb = w.GunRb;
+                w.KeptGunHost = w.Socket.host;
+                w.KeptHand = hand.Pointer;
+                w.KeptSince = now;
+                w.KeepPending = true;
+                w.KeepPendingSince = now;
+                w.KeepFromRegrab = true;
+                ArmProxy(w);
+                if (L.Tracing) L.T($"KEEP     '{Names.Of(w.Socket)}' grabbed the loaded mag: into the mag grip hold");
+                return;
+            }
+        }
+
+        //  The eject postfix: a kept hand ends on the same beat, the ejected mag loses its push and,
+        //  when it is still up the well, rides out on the rail.
+        internal static void OnEjectPlug(AlignPlug plug)
+        {
+            AmmoPlug ap = plug == null ? null : plug.TryCast<AmmoPlug>();
+            AmmoSocket s = ap == null || ap._lastSocket == null ? null : ap._lastSocket.TryCast<AmmoSocket>();
+            Well w = s == null ? null : Get(s);
+            if (w == null) return;
+            if (ap.magazine != null) w.LastMag = ap.magazine;
+            if (w.KeptHand != IntPtr.Zero) KeepToEject(w);
+            DisarmRegrab(w);
+            w.WasLocked = false;
+            if (!GentleEject(w)) Rails.TryRelatchEjected(w);
+        }
+
+        //  The gun's own mag hold took the hand: learned for this model, so later keeps leave it be.
+        private static void LearnGunHold(Well w, Hand hand)
+        {
+            try
+            {
+                GameObject go = hand.m_CurrentAttachedGO;
+                w.GunHoldGO = go == null ? IntPtr.Zero : go.Pointer;
+                w.GunHoldHand = hand.Pointer;
+            }
+            catch { }
+            Stats.HoldsLeftToGun++;
+            Builtins.Learn(w, Builtins.Kind.OwnHold, "took the hand off a kept mag", true);
+        }
+
+        //  The keep's state for the report, or null with no hand kept.
+        private static string KeepState(Well w)
+        {
+            if (w.KeptHand == IntPtr.Zero) return null;
+            return $"keep: {(w.KeepProxy ? "mag grip" : "joint")} hand held {Rails.Now - w.KeptSince:F1}s"
+                + $"{(w.KeepPending ? " (grab pending)" : "")}{(w.KeepFromRegrab ? " (grabbed again)" : "")}{(w.KeptEjecting ? " (riding out)" : "")}";
+        }
+
         //  Diagnostic (/diag): a one-line reading of what grabbing a seated mag would see
 
         internal static string GrabReport(Well w)
@@ -1759,7 +1889,7 @@ namespace MagSlide
         {
             try
             {
-                L.M($"[diag] {ModInfo.Name} {ModInfo.Version} | settings: {Prefs.Summary()}");
+                L.M($"[diag] {Mod.Title} {Mod.Version} | settings: {Prefs.Summary()}");
                 // Sweeping first brings sockets that were never seen spawning into the report.
                 Sweep();
                 List<Well> ws = new(Snapshot());

@@ -17,7 +17,7 @@ namespace Il2CppSLZ.Marrow
     public class RigManager : MonoBehaviour { }
 
     /// <summary>The hand's controller: grip readings the host sets, and the hand's haptor.</summary>
-    public class BaseController : Il2CppObjectBase
+    public class BaseController : MonoBehaviour
     {
         public float _gripForce;
         public float _solvedGrip;
@@ -77,7 +77,7 @@ namespace Il2CppSLZ.Marrow
     public class Hand : MonoBehaviour
     {
         public RigManager manager;
-        public BaseController Controller = new BaseController();
+        public BaseController Controller;
         public HandPoseAnimator Animator;
         public SkeletonHand Skeleton;
         public PhysHand physHand;
@@ -178,6 +178,7 @@ namespace Il2CppSLZ.Marrow
         {
             var g = grip;
             if (hand == null || g == null) return;
+            hand.farHoveringReciever = null;
             g.SetTargetInWorld(hand, hand.transform.position, hand.transform.rotation);
             var rb = GetComponentInParent<Rigidbody>();
             if (rb != null) { rb.transform.position = hand.transform.position; rb.velocity = Vector3.zero; }
