@@ -1691,8 +1691,13 @@ namespace MagSlide
         internal static void ManageTrigger(Well w)
         {
             float now = Rails.Now;
-            if (w.HasGeom && !w.ForeignSystem && !w.FallbackNative)
-                SetTrigger(w, w.Rail == null, EngagedRadius(w));
+            // While the rail owns the well the game's own catch is kept off; it is on otherwise.
+            if (!w.ForeignSystem)
+                SetTrigger(w, !(Prefs.Slide != null && Prefs.Slide.Value && RailOwns(w)), EngagedRadius(w));
+            int hovered = 0;
+            try { hovered = ((Socket)w.Socket)._hoveredPlugs.Count; } catch { }
+            if (!w.PlugCaptured || hovered > 0) w.CapturedIdleSince = 0f;
+            else if (w.CapturedIdleSince <= 0f) w.CapturedIdleSince = now;
             if (w.PlugCaptured && (now - w.CapturedAt > CapturedMaxAge || (w.CapturedIdleSince > 0f && now - w.CapturedIdleSince > CapturedIdleClear)))
                 w.PlugCaptured = false;
             Plug locked = null;

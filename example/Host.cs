@@ -1,0 +1,181 @@
+// The host's part, done here because MelonLoader and the game can't be had: load the mod as
+// MelonLoader does, build a small scene of stand-in objects, and run frames.
+using System;
+using System.Reflection;
+using BoneLib;
+using Il2CppSLZ.Marrow;
+using Il2CppSLZ.Marrow.Data;
+using MelonLoader;
+using UnityEngine;
+
+public static class Host
+{
+    public static MelonMod Mod;
+    public static Hand Left, Right;
+    public static Gun Gun;
+    public static AmmoSocket Socket;
+    public static Magazine[] Mags;
+
+    /// <summary>MelonLoader's load: find the melon by its assembly's info attribute, create and
+    /// register it, then initialize it.</summary>
+    public static MelonMod Load()
+    {
+        Assembly asm = typeof(MagSlide.Mod).Assembly;
+        var info = asm.GetCustomAttribute<MelonInfoAttribute>();
+        Mod = (MelonMod)Activator.CreateInstance(info.SystemType);
+        Mod.Register(info, asm);
+        Mod.OnInitializeMelon();
+        return Mod;
+    }
+
+    static T Add<T>(GameObject go) where T : Component, new() => go.AddComponent<T>();
+
+    static GameObject Child(string name, Transform parent, Vector3 localPos)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent);
+        go.transform.localPosition = localPos;
+        go.transform.localRotation = Quaternion.identity;
+        return go;
+    }
+
+    static Hand MakeHand(string name, RigManager rig, Vector3 at)
+    {
+        var go = new GameObject(name);
+        go.transform.position = at;
+        var hand = Add<Hand>(go);
+        hand.manager = rig;
+        hand.rb = Add<Rigidbody>(go);
+        hand.rb.isKinematic = true;
+        Add<SphereCollider>(go).radius = 0.04f;
+        hand.palmPositionTransform = Child(name + " palm", go.transform, Vector3.zero).transform;
+        hand.Controller = Add<BaseController>(Child(name + " controller", rig.transform, at));
+        hand.Controller._gripForce = 1f;
+        return hand;
+    }
+
+    static Magazine MakeMag(string name, Vector3 at, MagazineData data)
+    {
+        var go = new GameObject(name);
+        go.transform.position = at;
+        var rb = Add<Rigidbody>(go);
+        rb.mass = 0.3f;
+        var box = Add<BoxCollider>(go);
+        box.size = new Vector3(0.12f, 0.03f, 0.05f);
+        var host = Add<InteractableHost>(go);
+        var mag = Add<Magazine>(go);
+        mag.interactableHost = host;
+        mag.magazineState.magazineData = data;
+        mag.magazineState.AmmoCount = data.rounds;
+        var gripGo = Child(name + " grip", go.transform, Vector3.zero);
+        mag.grip = Add<Grip>(gripGo);
+        mag.grip.targetTransform = gripGo.transform;
+        // The plug sits at the mag's -X end, the end that goes into the well first.
+        var plug = Add<AmmoPlug>(Child(name + " plug", go.transform, new Vector3(-0.06f, 0f, 0f)));
+        plug.magazine = mag;
+        plug.host = host;
+        mag.magazinePlug = plug;
+        return mag;
+    }
+
+    /// <summary>The player's rig and hands, a pistol with its grip and mag well, and three mags.</summary>
+    public static void BuildScene()
+    {
+        var rigGo = new GameObject("Rig");
+        var rig = Add<RigManager>(rigGo);
+        Player.RigManager = rig;
+        Player.Head = Child("Head", rigGo.transform, new Vector3(0f, 1.6f, 0f)).transform;
+        Left = Player.LeftHand = MakeHand("Left Hand", rig, new Vector3(-0.2f, 1.2f, 0.3f));
+        Right = Player.RightHand = MakeHand("Right Hand", rig, new Vector3(0.2f, 1.2f, 0.3f));
+
+        var data = new MagazineData { name = "Mag 9mm", platform = "9mm", rounds = 15 };
+        var gunGo = new GameObject("Pistol");
+        gunGo.transform.position = new Vector3(0.2f, 1.2f, 0.3f);
+        var gunRb = Add<Rigidbody>(gunGo);
+        gunRb.mass = 1f;
+        Add<BoxCollider>(gunGo).size = new Vector3(0.03f, 0.03f, 0.2f);
+        var gunHost = Add<InteractableHost>(gunGo);
+        Gun = Add<Gun>(gunGo);
+        Gun.host = gunHost;
+        Gun.defaultMagazine = data;
+        Gun.weaponSlot = Add<WeaponSlot>(gunGo);
+        Gun.weaponSlot.slotType = WeaponSlot.SlotType.Sidearm;
+        Gun.firePointTransform = Child("Fire Point", gunGo.transform, new Vector3(0f, 0.02f, 0.12f)).transform;
+        var trigger = Child("Trigger Grip", gunGo.transform, new Vector3(0f, -0.03f, 0f));
+        Gun.triggerGrip = Add<Grip>(trigger);
+        Gun.triggerGrip.targetTransform = trigger.transform;
+
+        // The well: its axis points down the grip (-right of the socket is the way in, here up),
+        // with its end marker 7 cm up the bore.
+        var sockGo = Child("Mag Well", gunGo.transform, new Vector3(0f, -0.12f, -0.02f));
+        sockGo.transform.localRotation = Quaternion.Euler(0f, 0f, -90f);
+        var trig = Add<SphereCollider>(sockGo);
+        trig.isTrigger = true;
+        trig.radius = 0.15f;
+        Socket = Add<AmmoSocket>(sockGo);
+        Socket.gun = Gun;
+        Socket.host = gunHost;
+        Socket.platform = "9mm";
+        Socket.endDistance = 0.07f;
+        Socket.endTransform = Child("Well End", sockGo.transform, new Vector3(-0.07f, 0f, 0f)).transform;
+        var proxy = Child("Mag Grip", sockGo.transform, Vector3.zero);
+        Socket.proxyGrip = Add<Grip>(proxy);
+        Gun.ammoSocket = Socket;
+
+        Mags = new[]
+        {
+            MakeMag("Mag A", new Vector3(-0.3f, 1.0f, 0.4f), data),
+            MakeMag("Mag B", new Vector3(-0.4f, 1.0f, 0.4f), data),
+            MakeMag("Mag C", new Vector3(-0.5f, 1.0f, 0.4f), data),
+        };
+    }
+
+    /// <summary>One frame: a physics step, then the frame's update and late update, with Time advanced.</summary>
+    public static void Frame(float dt = 0.02f)
+    {
+        Time.deltaTime = Time.unscaledDeltaTime = Time.fixedDeltaTime = dt;
+        Time.time += dt;
+        Time.unscaledTime += dt;
+        Time.frameCount++;
+        // The game's trigger: a plug within the well's trigger radius enters it, and leaves it
+        // again when it goes out of reach.
+        foreach (var mag in Mags)
+        {
+            var plug = mag.magazinePlug;
+            var trig = Socket.GetComponent<SphereCollider>();
+            bool near = trig.enabled && Vector3.Distance(plug.transform.position, Socket.transform.position) <= trig.radius;
+            bool inside = Socket._hoveredPlugs.Contains(plug) || Socket.LockedPlug == plug;
+            if (near && !inside && !plug._isLocked) Socket.OnPlugEnter(plug);
+            else if (!near && Socket._hoveredPlugs.Contains(plug)) Socket.OnPlugExit(plug);
+        }
+        Mod.OnFixedUpdate();
+        Mod.OnUpdate();
+        Mod.OnLateUpdate();
+    }
+
+    /// <summary>A hand grabs a grip as the game's grab does: hover, then confirm.</summary>
+    public static void Grab(Hand hand, Grip grip)
+    {
+        hand.HoveringReceiver = grip;
+        grip.OnGrabConfirm(hand, true);
+    }
+
+    /// <summary>The hand carries what it holds to a point over a number of frames.</summary>
+    public static void Carry(Hand hand, Rigidbody held, Vector3 to, int frames)
+    {
+        Vector3 from = hand.transform.position;
+        for (int i = 1; i <= frames; i++)
+        {
+            Vector3 p = Vector3.Lerp(from, to, i / (float)frames);
+            Vector3 step = p - hand.transform.position;
+            hand.transform.position = p;
+            if (held != null)
+            {
+                held.velocity = step / Time.fixedDeltaTime;
+                held.transform.position += step;
+            }
+            Frame();
+        }
+        if (held != null) held.velocity = Vector3.zero;
+    }
+}
