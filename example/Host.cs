@@ -160,6 +160,24 @@ public static class Host
         grip.OnGrabConfirm(hand, true);
     }
 
+    /// <summary>The hand takes the mag, carries it under the well lined up with it, and pushes
+    /// it in along the well axis, fast enough to pass a stick point.</summary>
+    public static void PushIn(Hand hand, Magazine mag)
+    {
+        Transform well = Socket.transform;
+        mag.transform.rotation = well.rotation;
+        hand.transform.position = mag.grip.targetTransform.position;
+        Grab(hand, mag.grip);
+        Rigidbody rb = mag.GetComponent<Rigidbody>();
+        Vector3 plugOff = mag.magazinePlug.transform.position - mag.transform.position;
+        Carry(hand, rb, well.position + well.right * 0.1f - plugOff, 20);
+        Carry(hand, rb, well.position - well.right * 0.08f - plugOff, 15);
+    }
+
+    /// <summary>The hand pulls the mag it holds away from the well, out along its axis.</summary>
+    public static void PullOut(Hand hand, Magazine mag, int frames)
+        => Carry(hand, mag.GetComponent<Rigidbody>(), Socket.transform.position + Socket.transform.right * 0.2f, frames);
+
     /// <summary>The hand carries what it holds to a point over a number of frames.</summary>
     public static void Carry(Hand hand, Rigidbody held, Vector3 to, int frames)
     {

@@ -37,24 +37,16 @@ public class ModTests : IClassFixture<Started>
         Prefs.Stuck.Value = false;
         Host.Grab(Host.Right, Host.Gun.triggerGrip);
         var mag = Host.Mags[1];
-        mag.transform.rotation = Host.Socket.transform.rotation;
-        Host.Left.transform.position = mag.grip.targetTransform.position;
-        Host.Grab(Host.Left, mag.grip);
-        var rb = mag.GetComponent<Rigidbody>();
-        Transform well = Host.Socket.transform;
-        Vector3 axisIn = -well.right;
-        Vector3 plugOff = mag.magazinePlug.transform.position - mag.transform.position;
         int loaded = Stats.Loaded;
 
-        Host.Carry(Host.Left, rb, well.position - axisIn * 0.1f - plugOff, 20);
-        Host.Carry(Host.Left, rb, well.position + axisIn * 0.08f - plugOff, 15);
+        Host.PushIn(Host.Left, mag);
         Assert.True(mag.isMagazineInserted);
         Assert.Equal(loaded + 1, Stats.Loaded);
 
         Host.Socket.EjectMagazine();
         Host.Frame();
         Assert.True(Rails.IsRailed(mag.magazinePlug));
-        Host.Carry(Host.Left, rb, well.position - axisIn * 0.2f, 30);
+        Host.PullOut(Host.Left, mag, 30);
         Assert.False(Rails.IsRailed(mag.magazinePlug));
         Assert.False(mag.isMagazineInserted);
     }
