@@ -601,7 +601,7 @@ internal static partial class Rails
         }
 
         float complete = CompleteAt(w);
-        float speed = rail.LastT == t ? 0f : (t - rail.LastT) / Mathf.Max(RealStep, 0.0001f);
+        float speed = (t - rail.LastT) / Mathf.Max(RealStep, 0.0001f);
         rail.LastT = t;
         if (t > rail.PeakT)
             rail.PeakT = t;
