@@ -160,6 +160,15 @@ public static class Host
         grip.OnGrabConfirm(hand, true);
     }
 
+    /// <summary>The hand opens: its grip force drops and it lets go of what it holds.</summary>
+    public static void LetGo(Hand hand)
+    {
+        hand.Controller._gripForce = 0f;
+        hand.m_CurrentAttachedGO?.GetComponent<Grip>()?.ForceDetach(hand);
+        Frame();
+        hand.Controller._gripForce = 1f;
+    }
+
     /// <summary>The hand takes the mag, carries it under the well lined up with it, and pushes
     /// it in along the well axis, fast enough to pass a stick point.</summary>
     public static void PushIn(Hand hand, Magazine mag)

@@ -9,6 +9,11 @@ MagSlide.Prefs.Trace.Value = true;
 Hooking.RaiseLevelLoaded(new LevelInfo { title = "Example" });
 for (int i = 0; i < 10; i++) Host.Frame();
 
+// Mag Hand Stays Still on, from the Hand On Mag page.
+var page = Page.Root.Find<Page>("Mag Slide");
+var still = page.Find<Page>("Hand On Mag").Find<BoolElement>("Mag Hand Stays Still");
+if (!still.Value) still.Toggle();
+
 // The gun in the right hand; the left hand takes a mag, carries it under the well, lines it up
 // and pushes it in along the well axis.
 Host.Grab(Host.Right, Host.Gun.triggerGrip);
@@ -17,14 +22,20 @@ Host.PushIn(Host.Left, mag);
 for (int i = 0; i < 20; i++) Host.Frame();
 MelonLoader.MelonLogger.Output($"[host] mag seated: {mag.isMagazineInserted}");
 
+// The loading hand stayed on the mag; it lets go, then grabs the seated mag back into the hold.
+Host.LetGo(Host.Left);
+for (int i = 0; i < 30; i++) Host.Frame();
+Host.Grab(Host.Left, mag.grip);
+for (int i = 0; i < 10; i++) Host.Frame();
+
 // Eject it and pull it back out.
 Host.Socket.EjectMagazine();
+if (Host.Left.m_CurrentAttachedGO == null) Host.Grab(Host.Left, mag.grip);
 Host.PullOut(Host.Left, mag, 40);
 for (int i = 0; i < 10; i++) Host.Frame();
 MelonLoader.MelonLogger.Output($"[host] mag seated after pulling: {mag.isMagazineInserted}");
 
 // Switch Mag Slide off and on again from its menu page.
-var page = Page.Root.Find<Page>("Mag Slide");
 var toggle = page?.Find<BoolElement>("Mag Slide");
 toggle?.Toggle();
 for (int i = 0; i < 5; i++) Host.Frame();

@@ -761,6 +761,9 @@ namespace MagSlide
                 }
             }
             catch { }
+            // the rig's virtual-controller weights: the kept hand stops following its controller
+            lk.Role = 0;
+            try { Want(lk, hand.manager.virtualController.settings, lk.Role); } catch { }
             _locks.Add(lk);
             if (L.Tracing && w != null) L.T($"LOCK     '{Names.Of(w.Socket)}' hand locked in place");
         }

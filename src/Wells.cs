@@ -1706,6 +1706,7 @@ namespace MagSlide
             {
                 w.LetGoUntil = now + LetGoAfterSeat;
                 if (RegrabOn && w.RegrabRefusedPtr != locked.Pointer) TryArmRegrab(w, locked, locked.Pointer);
+                if (KeepOn && w.KeptHand == IntPtr.Zero) StartKeep(w, locked, now);
             }
             else if (locked == null && w.WasLocked)
             {
@@ -1718,6 +1719,43 @@ namespace MagSlide
                 if (locked == null) KeepToEject(w);
                 else TickKeep(w, now);
             }
+        }
+
+        //  Hand Stays On Mag: the hand that clicked the mag in, still gripping, is moved from the mag
+        //  onto the gun's mag grip (or, without it, tied to the gun by our own joint) and kept there.
+        private static void StartKeep(Well w, Plug locked, float now)
+        {
+            Hand hand = w.ClickHand == IntPtr.Zero || now - w.ClickHandAt > KeepClickWindow ? null : Grips.LocalHandByPtr(w.ClickHand);
+            AmmoPlug plug = locked.TryCast<AmmoPlug>();
+            Magazine mag = plug == null ? null : plug.magazine;
+            if (hand == null || mag == null || w.GunRb == null || Grips.GripForce(hand) < KeepMinGrip) return;
+            if (w.GunHoldGO != IntPtr.Zero || Builtins.MagHasOwnSlide(mag, plug.GetInstanceID())) return;
+            Grips.LetGoOf(mag, IntPtr.Zero);
+            w.KeptHand = hand.Pointer;
+            w.KeptSince = now;
+            w.KeptMag = mag;
+            w.KeptRb = Grips.BodyOf(hand);
+            w.KeptGunHost = w.Socket.host;
+            Grips.Keep(w.KeptRb);
+            Grip proxy = w.Socket.proxyGrip;
+            string report = "";
+            if (Hooks.ProxyHooksOk && !Hooks.ProxySuppressBroken && proxy != null)
+            {
+                w.KeepProxy = true;
+                w.KeptProxy = proxy;
+                w.KeptPlug = plug;
+                w.KeptPlugPtr = plug.Pointer;
+                ArmProxy(w);
+                if (!Grips.ProxyGrab(hand, proxy, mag, plug, w.GunRb, out report)) { DisarmProxy(w); ClearProxy(w); }
+            }
+            if (!w.KeepProxy)
+            {
+                w.KeptJoint = Grips.MakeHold(w.KeptRb, w.GunRb);
+                w.KeptCtrl = Grips.ControllerOf(hand);
+                if (w.KeptCtrl != null) w.KeptCtrlOff = w.KeptCtrl.InverseTransformPoint(w.KeptRb.position);
+            }
+            Stats.HandsKept++;
+            if (L.Tracing) L.T($"KEEP     '{Names.Of(w.Socket)}' hand stays on the mag ({(w.KeepProxy ? "mag grip" : "joint")}){report}");
         }
 
         //  A hand grabbed a mag that sits in a well: in the moment after its click, with no keep on
@@ -1761,8 +1799,9 @@ namespace MagSlide
                 w.KeptPlug = plug;
                 w.KeptPlugPtr = plug.Pointer;
                 w.KeptMag = mag;
-                w.KeptRb = w.GunRb;
+                w.KeptRb = Grips.BodyOf(hand);
                 w.KeptGunHost = w.Socket.host;
+                Grips.Keep(w.KeptRb);
                 w.KeptHand = hand.Pointer;
                 w.KeptSince = now;
                 w.KeepPending = true;

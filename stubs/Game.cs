@@ -14,7 +14,7 @@ using UnityEngine;
 
 namespace Il2CppSLZ.Marrow
 {
-    public class RigManager : MonoBehaviour { }
+    public class RigManager : MonoBehaviour { public VirtualController virtualController = new(); }
 
     /// <summary>The hand's controller: grip readings the host sets, and the hand's haptor.</summary>
     public class BaseController : MonoBehaviour
@@ -140,7 +140,14 @@ namespace Il2CppSLZ.Marrow
         {
             if (hand == null || _hands.Contains(hand)) return;
             var host = Host;
-            if (hand.m_CurrentAttachedGO != null) return;
+            if (hand.m_CurrentAttachedGO != null || (host != null && host.IsInteractionDisabled)) return;
+            // A seated mag is taken through its socket's mag grip.
+            var plug = GetComponentInParent<Magazine>()?.magazinePlug;
+            if (plug != null && plug._isLocked && plug._lastSocket is AmmoSocket seat && seat.proxyGrip != null)
+            {
+                seat.proxyGrip.OnGrabConfirm(hand, isInstant);
+                return;
+            }
             var target = GetTargetInWorld(hand);
             hand.transform.position = target.position;
             hand.transform.rotation = target.rotation;
@@ -155,6 +162,9 @@ namespace Il2CppSLZ.Marrow
             hand.HoveringReceiver = null;
             _hands.Add(hand);
             if (host != null) host.AttachHand(hand);
+            // The socket's mag grip taken: the game starts pulling the seated mag out.
+            var socket = GetComponentInParent<AmmoSocket>();
+            if (socket != null && socket.proxyGrip == this && socket.LockedPlug is AlignPlug locked) locked.OnProxyGrab(hand);
         }
 
         /// <summary>Lets the hand go: its joint is dropped and the host is told.</summary>
@@ -220,6 +230,7 @@ namespace Il2CppSLZ.Marrow
 
     public class VirtualController : Il2CppObjectBase
     {
+        public VirtualControllerSettings settings = new();
         /// <summary>True when the hand has drifted further than maxDistance from its grip's target.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CheckHandDesync(HandGripPair pair, float maxDistance)
@@ -420,7 +431,14 @@ namespace Il2CppSLZ.Marrow
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnProxyGrab(Hand hand) { if (proxyGrip != null) proxyGrip.OnGrabConfirm(hand, true); }
+        public void OnProxyGrab(Hand hand)
+        {
+            // The pull-out: the mag leaves the socket and is handed from the mag grip to the hand.
+            var grip = (_lastSocket as AmmoSocket)?.proxyGrip;
+            EjectPlug();
+            grip?.ForceDetach(hand);
+            (this as AmmoPlug)?.magazine?.grip?.OnGrabConfirm(hand, true);
+        }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnProxyRelease(Hand hand) { if (proxyGrip != null) proxyGrip.ForceDetach(hand); }
 

@@ -11,6 +11,8 @@ public sealed class Started
 {
     public Started()
     {
+        // A first start: no settings saved yet.
+        System.IO.File.Delete(MelonPreferences.FilePath);
         Host.Load();
         Host.BuildScene();
         Hooking.RaiseLevelLoaded(new LevelInfo { title = "Test" });
@@ -31,23 +33,76 @@ public class ModTests : IClassFixture<Started>
         Assert.True(SwapGuard.Installed);
     }
 
-    [Fact]
-    public void HeldMagSlidesInClicksAndComesBackOut()
+    /// <summary>Back to the start: the well emptied, both hands open, the mags set down again
+    /// and the gun in the right hand.</summary>
+    static void Fresh()
     {
-        Prefs.Stuck.Value = false;
+        if (Host.Socket.LockedPlug != null) Host.Socket.EjectMagazine();
+        Host.LetGo(Host.Left);
+        Host.LetGo(Host.Right);
+        for (int i = 0; i < Host.Mags.Length; i++)
+        {
+            Host.Mags[i].transform.position = new Vector3(-0.3f - 0.1f * i, 1f, 0.4f);
+            Host.Mags[i].GetComponent<Rigidbody>().velocity = Vector3.zero;
+        }
+        for (int i = 0; i < 30; i++) Host.Frame();
         Host.Grab(Host.Right, Host.Gun.triggerGrip);
-        var mag = Host.Mags[1];
-        int loaded = Stats.Loaded;
+        Host.Frame();
+    }
 
-        Host.PushIn(Host.Left, mag);
-        Assert.True(mag.isMagazineInserted);
+    static Well Well => Wells.Get(Host.Socket);
+
+    [Fact]
+    public void HeldMagIsCaughtSlidesInAndClicksIn()
+    {
+        Fresh();
+        int loaded = Stats.Loaded, catches = Stats.Catches;
+        Host.PushIn(Host.Left, Host.Mags[1]);
+        Assert.True(Host.Mags[1].isMagazineInserted);
+        Assert.Equal(catches + 1, Stats.Catches);
         Assert.Equal(loaded + 1, Stats.Loaded);
+    }
 
+    [Fact]
+    public void EjectedMagRidesTheRailAndComesOutWhenPulled()
+    {
+        Fresh();
+        var mag = Host.Mags[1];
+        Host.PushIn(Host.Left, mag);
         Host.Socket.EjectMagazine();
         Host.Frame();
         Assert.True(Rails.IsRailed(mag.magazinePlug));
+        Host.Grab(Host.Left, mag.grip);
         Host.PullOut(Host.Left, mag, 30);
         Assert.False(Rails.IsRailed(mag.magazinePlug));
         Assert.False(mag.isMagazineInserted);
+    }
+
+    [Fact]
+    public void KeptHandLetsGoAndIsHealed()
+    {
+        Fresh();
+        Host.PushIn(Host.Left, Host.Mags[2]);
+        for (int i = 0; i < 40; i++) Host.Frame();
+        Assert.Equal(Host.Left.Pointer, Well.KeptHand);
+        Assert.False(Host.Left.rb.detectCollisions);
+
+        Host.LetGo(Host.Left);
+        for (int i = 0; i < 40; i++) Host.Frame();
+        Assert.Equal(System.IntPtr.Zero, Well.KeptHand);
+        Assert.True(Host.Left.rb.detectCollisions);
+    }
+
+    [Fact]
+    public void FixStuckHandsPutsHandBodiesBackOn()
+    {
+        Fresh();
+        Host.PushIn(Host.Left, Host.Mags[0]);
+        Assert.False(Host.Left.rb.detectCollisions);
+        var tools = Page.Root.Find<Page>("Mag Slide").Find<Page>("Advanced").Find<Page>("Tools");
+        tools.Find<FunctionElement>("Fix Stuck Hands").Press();
+        Assert.True(Host.Left.rb.detectCollisions);
+        Assert.Equal(System.IntPtr.Zero, Well.KeptHand);
+        Assert.Contains(BoneLib.Notifications.Notifier.Sent, n => n.Message.Text.StartsWith("Fixed."));
     }
 }
