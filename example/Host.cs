@@ -70,6 +70,7 @@ public static class Host
         var gripGo = Child(name + " grip", go.transform, Vector3.zero);
         mag.grip = Add<Grip>(gripGo);
         mag.grip.targetTransform = gripGo.transform;
+        Add<ForcePullGrip>(gripGo);
         // The plug sits at the mag's -X end, the end that goes into the well first.
         var plug = Add<AmmoPlug>(Child(name + " plug", go.transform, new Vector3(-0.06f, 0f, 0f)));
         plug.magazine = mag;
@@ -125,8 +126,8 @@ public static class Host
         Mags = new[]
         {
             MakeMag("Mag A", new Vector3(-0.3f, 1.0f, 0.4f), data),
-            MakeMag("Mag B", new Vector3(-0.4f, 1.0f, 0.4f), data),
-            MakeMag("Mag C", new Vector3(-0.5f, 1.0f, 0.4f), data),
+            MakeMag("Mag B", new Vector3(-0.5f, 1.0f, 0.4f), data),
+            MakeMag("Mag C", new Vector3(-0.7f, 1.0f, 0.4f), data),
         };
     }
 
@@ -181,6 +182,20 @@ public static class Host
         Vector3 plugOff = mag.magazinePlug.transform.position - mag.transform.position;
         Carry(hand, rb, well.position + well.right * 0.1f - plugOff, 20);
         Carry(hand, rb, well.position - well.right * 0.08f - plugOff, 15);
+    }
+
+    /// <summary>The hand takes the mag, lined up with the well, and brings it from 20 cm out
+    /// to the well's mouth over a number of frames: few frames is a slam.</summary>
+    public static void BringTo(Hand hand, Magazine mag, int frames)
+    {
+        Transform well = Socket.transform;
+        mag.transform.rotation = well.rotation;
+        hand.transform.position = mag.grip.targetTransform.position;
+        if (hand.m_CurrentAttachedGO == null) Grab(hand, mag.grip);
+        Rigidbody rb = mag.GetComponent<Rigidbody>();
+        Vector3 plugOff = mag.magazinePlug.transform.position - mag.transform.position;
+        Carry(hand, rb, well.position + well.right * 0.2f - plugOff, 20);
+        Carry(hand, rb, well.position + well.right * 0.01f - plugOff, frames);
     }
 
     /// <summary>The hand pulls the mag it holds away from the well, out along its axis.</summary>

@@ -35,6 +35,16 @@ Host.PullOut(Host.Left, mag, 40);
 for (int i = 0; i < 10; i++) Host.Frame();
 MelonLoader.MelonLogger.Output($"[host] mag seated after pulling: {mag.isMagazineInserted}");
 
+// Loaded Mag Stays In: with the mag seated again, a second one brought slowly is turned away;
+// slammed in, it swaps.
+Host.LetGo(Host.Left);
+Host.PushIn(Host.Left, mag);
+Host.LetGo(Host.Left);
+Host.BringTo(Host.Left, Host.Mags[1], 40);
+MelonLoader.MelonLogger.Output($"[host] brought slowly: first seated {mag.isMagazineInserted}, second {Host.Mags[1].isMagazineInserted}");
+Host.BringTo(Host.Left, Host.Mags[1], 2);
+MelonLoader.MelonLogger.Output($"[host] slammed: first seated {mag.isMagazineInserted}, second {Host.Mags[1].isMagazineInserted}");
+
 // Switch Mag Slide off and on again from its menu page.
 var toggle = page?.Find<BoolElement>("Mag Slide");
 toggle?.Toggle();

@@ -1148,6 +1148,8 @@ internal static partial class Rails
             L.T("interpolation: mag=" + magInterp + " gun=" + gunInterp);
         }
 
+        // With Tap On Catch off, the game's own buzz (a re-grip's grab) is muted for the catch.
+        Haptics.MuteCatch(Grips.HandOf(plug), Grips.GunHand(w));
         // An eased catch never re-grips. Otherwise a snap beyond 4 mm or 4° re-seats the mag in
         // the hand, unless the mag is in this mod's own palm hold.
         if (!rail.Settling && posed && Prefs.Reseat.Value)

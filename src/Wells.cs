@@ -1691,17 +1691,18 @@ namespace MagSlide
         internal static void ManageTrigger(Well w)
         {
             float now = Rails.Now;
-            // While the rail owns the well the game's own catch is kept off; it is on otherwise.
+            Plug locked = null;
+            try { locked = ((Socket)w.Socket).LockedPlug; } catch { }
+            // While the rail owns an empty or riding well the game's own catch is kept off; it is
+            // on otherwise, so a loaded gun still sees a new mag (the swap and its guard).
             if (!w.ForeignSystem)
-                SetTrigger(w, !(Prefs.Slide != null && Prefs.Slide.Value && RailOwns(w)), EngagedRadius(w));
+                SetTrigger(w, !(Prefs.Slide != null && Prefs.Slide.Value && RailOwns(w) && (locked == null || w.Rail != null)), EngagedRadius(w));
             int hovered = 0;
             try { hovered = ((Socket)w.Socket)._hoveredPlugs.Count; } catch { }
             if (!w.PlugCaptured || hovered > 0) w.CapturedIdleSince = 0f;
             else if (w.CapturedIdleSince <= 0f) w.CapturedIdleSince = now;
             if (w.PlugCaptured && (now - w.CapturedAt > CapturedMaxAge || (w.CapturedIdleSince > 0f && now - w.CapturedIdleSince > CapturedIdleClear)))
                 w.PlugCaptured = false;
-            Plug locked = null;
-            try { locked = ((Socket)w.Socket).LockedPlug; } catch { }
             if (locked != null && !w.WasLocked)
             {
                 w.LetGoUntil = now + LetGoAfterSeat;

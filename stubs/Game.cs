@@ -162,6 +162,7 @@ namespace Il2CppSLZ.Marrow
             hand.HoveringReceiver = null;
             _hands.Add(hand);
             if (host != null) host.AttachHand(hand);
+            hand.Controller?.haptor?.Haptic_Subtle();
             // The socket's mag grip taken: the game starts pulling the seated mag out.
             var socket = GetComponentInParent<AmmoSocket>();
             if (socket != null && socket.proxyGrip == this && socket.LockedPlug is AlignPlug locked) locked.OnProxyGrab(hand);
@@ -367,7 +368,16 @@ namespace Il2CppSLZ.Marrow
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnDespawn() { }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void OnPlugEnter(Plug plug) { base.OnPlugEnter(plug); }
+        public override void OnPlugEnter(Plug plug)
+        {
+            base.OnPlugEnter(plug);
+            // A new mag at a loaded well swaps: the loaded one is let go and the new one taken in.
+            if (LockedPlug is AlignPlug old && old != plug && plug is AlignPlug mag)
+            {
+                old.EjectPlug();
+                mag.ForceInSocket(this);
+            }
+        }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void OnPlugExit(Plug plug)
         {

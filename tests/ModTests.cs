@@ -42,7 +42,7 @@ public class ModTests : IClassFixture<Started>
         Host.LetGo(Host.Right);
         for (int i = 0; i < Host.Mags.Length; i++)
         {
-            Host.Mags[i].transform.position = new Vector3(-0.3f - 0.1f * i, 1f, 0.4f);
+            Host.Mags[i].transform.position = new Vector3(-0.3f - 0.2f * i, 1f, 0.4f);
             Host.Mags[i].GetComponent<Rigidbody>().velocity = Vector3.zero;
         }
         for (int i = 0; i < 30; i++) Host.Frame();
@@ -104,5 +104,40 @@ public class ModTests : IClassFixture<Started>
         Assert.True(Host.Left.rb.detectCollisions);
         Assert.Equal(System.IntPtr.Zero, Well.KeptHand);
         Assert.Contains(BoneLib.Notifications.Notifier.Sent, n => n.Message.Text.StartsWith("Fixed."));
+    }
+
+    [Fact]
+    public void LoadedMagStaysInForASlowMagAndSwapsForASlam()
+    {
+        Fresh();
+        Host.PushIn(Host.Left, Host.Mags[0]);
+        Host.LetGo(Host.Left);
+        int guarded = Stats.SwapsGuarded;
+
+        Host.BringTo(Host.Left, Host.Mags[1], 40);
+        Assert.True(Host.Mags[0].isMagazineInserted);
+        Assert.False(Host.Mags[1].isMagazineInserted);
+        Assert.Equal(guarded + 1, Stats.SwapsGuarded);
+
+        Host.BringTo(Host.Left, Host.Mags[1], 2);
+        Assert.False(Host.Mags[0].isMagazineInserted);
+        Assert.True(Host.Mags[1].isMagazineInserted);
+    }
+
+    [Fact]
+    public void ForcePulledMagIsNotCaughtJustAfterItLands()
+    {
+        Fresh();
+        var mag = Host.Mags[2];
+        Transform well = Host.Socket.transform;
+        mag.transform.rotation = well.rotation;
+        Host.Left.transform.position = well.position + well.right * 0.01f - (mag.magazinePlug.transform.position - mag.transform.position);
+        Host.Left.farHoveringReciever = mag.grip;
+        Host.Frame();
+        mag.grip.GetComponent<Il2CppSLZ.Marrow.ForcePullGrip>().Pull(Host.Left);
+        for (int i = 0; i < 12; i++) Host.Frame();
+        Assert.False(Rails.IsRailed(mag.magazinePlug));
+        for (int i = 0; i < 12; i++) Host.Frame();
+        Assert.True(Rails.IsRailed(mag.magazinePlug));
     }
 }
