@@ -126,8 +126,8 @@ public static class Host
         Mags = new[]
         {
             MakeMag("Mag A", new Vector3(-0.3f, 1.0f, 0.4f), data),
-            MakeMag("Mag B", new Vector3(-0.5f, 1.0f, 0.4f), data),
-            MakeMag("Mag C", new Vector3(-0.7f, 1.0f, 0.4f), data),
+            MakeMag("Mag B", new Vector3(-0.3f, 1.0f, 0.6f), data),
+            MakeMag("Mag C", new Vector3(-0.3f, 1.0f, 0.8f), data),
         };
     }
 
@@ -165,9 +165,11 @@ public static class Host
     public static void LetGo(Hand hand)
     {
         hand.Controller._gripForce = 0f;
+        hand.Controller.isBelowGripThreshold = true;
         hand.m_CurrentAttachedGO?.GetComponent<Grip>()?.ForceDetach(hand);
         Frame();
         hand.Controller._gripForce = 1f;
+        hand.Controller.isBelowGripThreshold = false;
     }
 
     /// <summary>The hand takes the mag, carries it under the well lined up with it, and pushes

@@ -375,7 +375,7 @@ namespace MagSlide
             {
                 BaseController c = hand == null ? null : hand.Controller;
                 if (c == null) return false;
-                return c.isBelowGripThreshold;
+                return !c.isBelowGripThreshold;
             }
             catch { return GripForce(hand) >= 0.25f; }
         }

@@ -1731,6 +1731,8 @@ namespace MagSlide
             Magazine mag = plug == null ? null : plug.magazine;
             if (hand == null || mag == null || w.GunRb == null || Grips.GripForce(hand) < KeepMinGrip) return;
             if (w.GunHoldGO != IntPtr.Zero || Builtins.MagHasOwnSlide(mag, plug.GetInstanceID())) return;
+            // A hand palming a spare (ours, or the mag's own palm) stays free to take the spare.
+            if (Palms.Has(hand.Pointer) || w.ClickOwnPalm) return;
             Grips.LetGoOf(mag, IntPtr.Zero);
             w.KeptHand = hand.Pointer;
             w.KeptSince = now;

@@ -392,6 +392,10 @@ namespace Il2CppSLZ.Marrow
             _isMagazineInserted = plug != null;
             var mag = (plug as AmmoPlug)?.magazine;
             if (gun != null && mag != null) gun.MagazineState = mag.magazineState;
+            // A mag that locks in leaves the hands that held it.
+            if (mag != null)
+                foreach (var g in mag.GetComponentsInChildren<Grip>(true))
+                    while (g.GetHand() is Hand h) g.ForceDetach(h);
         }
 
         /// <summary>The eject button: the locked mag is let go.</summary>

@@ -42,7 +42,7 @@ public class ModTests : IClassFixture<Started>
         Host.LetGo(Host.Right);
         for (int i = 0; i < Host.Mags.Length; i++)
         {
-            Host.Mags[i].transform.position = new Vector3(-0.3f - 0.2f * i, 1f, 0.4f);
+            Host.Mags[i].transform.position = new Vector3(-0.3f, 1f, 0.4f + 0.2f * i);
             Host.Mags[i].GetComponent<Rigidbody>().velocity = Vector3.zero;
         }
         for (int i = 0; i < 30; i++) Host.Frame();
@@ -139,5 +139,25 @@ public class ModTests : IClassFixture<Started>
         Assert.False(Rails.IsRailed(mag.magazinePlug));
         for (int i = 0; i < 12; i++) Host.Frame();
         Assert.True(Rails.IsRailed(mag.magazinePlug));
+    }
+
+    [Fact]
+    public void SpareTouchedToTheHeldMagIsPalmedAndHandedOff()
+    {
+        Fresh();
+        var main = Host.Mags[0];
+        var spare = Host.Mags[1];
+        int palmed = Stats.Palmed, handOffs = Stats.PalmHandOffs;
+        Host.Left.transform.position = main.grip.targetTransform.position;
+        Host.Grab(Host.Left, main.grip);
+        Host.Carry(Host.Left, main.GetComponent<Rigidbody>(), spare.transform.position + new Vector3(0, 0, 0.05f), 20);
+        for (int i = 0; i < 20; i++) Host.Frame();
+        Assert.Equal(palmed + 1, Stats.Palmed);
+
+        Host.PushIn(Host.Left, main);
+        for (int i = 0; i < 20; i++) { Host.Left.transform.position += new Vector3(0, -0.01f, 0); Host.Frame(); }
+        for (int i = 0; i < 100; i++) Host.Frame();
+        Assert.Equal(handOffs + 1, Stats.PalmHandOffs);
+        Assert.Same(spare.grip.gameObject, Host.Left.m_CurrentAttachedGO);
     }
 }
