@@ -45,6 +45,24 @@ MelonLoader.MelonLogger.Output($"[host] brought slowly: first seated {mag.isMaga
 Host.BringTo(Host.Left, Host.Mags[1], 2);
 MelonLoader.MelonLogger.Output($"[host] slammed: first seated {mag.isMagazineInserted}, second {Host.Mags[1].isMagazineInserted}");
 
+// Hold Two Mags: the seated mag ejected, the left hand takes one mag and touches it to another,
+// which is palmed; it loads the first and, as the hand comes away from the gun, the spare is
+// handed into its grip.
+Host.LetGo(Host.Left);
+Host.Socket.EjectMagazine();
+Host.Mags[0].transform.position = new UnityEngine.Vector3(-0.3f, 1f, 0.4f);
+Host.Mags[2].transform.position = new UnityEngine.Vector3(-0.3f, 1f, 0.8f);
+mag.transform.rotation = Host.Mags[2].transform.rotation = UnityEngine.Quaternion.identity;
+for (int i = 0; i < 30; i++) Host.Frame();
+Host.Left.transform.position = mag.grip.targetTransform.position;
+Host.Grab(Host.Left, mag.grip);
+Host.Carry(Host.Left, mag.GetComponent<UnityEngine.Rigidbody>(), Host.Mags[2].transform.position + new UnityEngine.Vector3(0, 0, 0.04f), 20);
+for (int i = 0; i < 20; i++) Host.Frame();
+Host.PushIn(Host.Left, mag);
+for (int i = 0; i < 20; i++) { Host.Left.transform.position += new UnityEngine.Vector3(0, -0.01f, 0); Host.Frame(); }
+for (int i = 0; i < 100; i++) Host.Frame();
+MelonLoader.MelonLogger.Output($"[host] palmed and handed off: left hand holds {Host.Left.m_CurrentAttachedGO?.name}");
+
 // Switch Mag Slide off and on again from its menu page.
 var toggle = page?.Find<BoolElement>("Mag Slide");
 toggle?.Toggle();

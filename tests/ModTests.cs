@@ -150,7 +150,7 @@ public class ModTests : IClassFixture<Started>
         int palmed = Stats.Palmed, handOffs = Stats.PalmHandOffs;
         Host.Left.transform.position = main.grip.targetTransform.position;
         Host.Grab(Host.Left, main.grip);
-        Host.Carry(Host.Left, main.GetComponent<Rigidbody>(), spare.transform.position + new Vector3(0, 0, 0.05f), 20);
+        Host.Carry(Host.Left, main.GetComponent<Rigidbody>(), spare.transform.position + new Vector3(0, 0, 0.04f), 20);
         for (int i = 0; i < 20; i++) Host.Frame();
         Assert.Equal(palmed + 1, Stats.Palmed);
 
@@ -159,5 +159,34 @@ public class ModTests : IClassFixture<Started>
         for (int i = 0; i < 100; i++) Host.Frame();
         Assert.Equal(handOffs + 1, Stats.PalmHandOffs);
         Assert.Same(spare.grip.gameObject, Host.Left.m_CurrentAttachedGO);
+    }
+
+    /// <summary>What a restart does to the settings: the file read again into fresh entries.</summary>
+    static void Restart()
+    {
+        MelonPreferences.Unload();
+        Prefs.Init();
+    }
+
+    static Page MenuPage(string name) => Page.Root.Find<Page>("Mag Slide").Find<Page>(name);
+
+    [Fact]
+    public void PoseButtonCyclesTheSpareMagPosesAndIsSaved()
+    {
+        var palm = MenuPage("Mag Palming");
+        var names = new System.Collections.Generic.List<string>();
+        for (int i = 0; i < 4; i++)
+        {
+            var button = palm.Elements.OfType<FunctionElement>().First(e => e.ElementName.StartsWith("Spare Mag Pose: "));
+            button.Press();
+            names.Add(button.ElementName);
+        }
+        Assert.Equal(3, names.Take(3).Distinct().Count());
+        Assert.Equal(names[0], names[3]);
+        Assert.Contains("Spare Mag Pose: V Grip", names);
+        PalmStyle saved = PalmStyles.Current;
+        Restart();
+        Assert.NotEqual(PalmStyle.COD, saved);
+        Assert.Equal(saved, PalmStyles.Current);
     }
 }
