@@ -70,4 +70,12 @@ for (int i = 0; i < 5; i++) Host.Frame();
 toggle?.Toggle();
 for (int i = 0; i < 5; i++) Host.Frame();
 
+// Reset Settings from Advanced > Tools: it asks first, and the player says yes.
+page.Find<Page>("Advanced").Find<Page>("Tools").Find<FunctionElement>("Reset Settings").Press();
+BoneLib.BoneMenu.Menu.Answer(true);
+
+// The next level: the mod reports, clears what it knew of this one and finds the gun again.
+Hooking.RaiseLevelLoaded(new LevelInfo { title = "Next level" });
+for (int i = 0; i < 5; i++) Host.Frame();
+
 Host.Mod.OnDeinitializeMelon();

@@ -189,4 +189,76 @@ public class ModTests : IClassFixture<Started>
         Assert.NotEqual(PalmStyle.COD, saved);
         Assert.Equal(saved, PalmStyles.Current);
     }
+
+    [Fact]
+    public void MenuSettingIsSavedAndReadBackAfterARestart()
+    {
+        var range = Page.Root.Find<Page>("Mag Slide").Find<FloatElement>("Catch Range (mm)");
+        float was = range.Value;
+        range.Change(was == 40f ? 45f : 40f);
+        float set = range.Value;
+        Restart();
+        Assert.Equal(set / 1000f, Prefs.Catch.Value, 4);
+        range.Change(was);
+    }
+
+    [Fact]
+    public void ResetSettingsAsksFirstThenPutsBackTheDefaults()
+    {
+        var root = Page.Root.Find<Page>("Mag Slide");
+        var range = root.Find<FloatElement>("Catch Range (mm)");
+        range.Change(Prefs.CatchDef * 1000f + 20f);
+        MenuPage("Advanced").Find<Page>("Tools").Find<FunctionElement>("Reset Settings").Press();
+        Assert.NotEqual(Prefs.CatchDef, Prefs.Catch.Value);
+        BoneLib.BoneMenu.Menu.Answer(true);
+        Assert.Equal(Prefs.CatchDef, Prefs.Catch.Value);
+        Assert.Equal(Mathf.Round(Prefs.CatchDef * 1000f), range.Value);
+    }
+
+    [Fact]
+    public void SwitchingOffLetsTheCaughtMagGoAndGivesTheWellBack()
+    {
+        Fresh();
+        var mag = Host.Mags[1];
+        Host.BringTo(Host.Left, mag, 20);
+        Assert.True(Rails.IsRailed(mag.magazinePlug));
+        var toggle = Page.Root.Find<Page>("Mag Slide").Find<BoolElement>("Mag Slide");
+        toggle.Toggle();
+        try
+        {
+            Host.Frame();
+            Assert.False(Rails.IsRailed(mag.magazinePlug));
+            Assert.Null(mag.GetComponent<ConfigurableJoint>());
+            Assert.Equal(0.15f, Host.Socket.GetComponent<SphereCollider>().radius);
+        }
+        finally { toggle.Toggle(); Host.Frame(); }
+    }
+
+    [Fact]
+    public void LevelChangeClearsTheWellsAndFindsThemAgain()
+    {
+        Fresh();
+        Host.BringTo(Host.Left, Host.Mags[1], 20);
+        Well before = Well;
+        Assert.NotNull(before.Rail);
+        Hooking.RaiseLevelLoaded(new LevelInfo { title = "Next" });
+        Assert.NotSame(before, Well);
+        Assert.NotNull(Well);
+        Assert.False(Rails.IsRailed(Host.Mags[1].magazinePlug));
+    }
+
+    sealed class OldCopy : MelonMod { }
+
+    [Fact]
+    public void AnotherCopyIsWarnedAboutAtTheLevelChange()
+    {
+        var copy = new OldCopy();
+        copy.Register(new MelonInfoAttribute(typeof(OldCopy), "MagSlide_old", "0.9"), typeof(OldCopy).Assembly);
+        try
+        {
+            Hooking.RaiseLevelLoaded(new LevelInfo { title = "Next" });
+            Assert.Contains(BoneLib.Notifications.Notifier.Sent, n => n.Message.Text.StartsWith("Another copy of this mod is loaded"));
+        }
+        finally { MelonBase.RegisteredMelons.Remove(copy); }
+    }
 }
