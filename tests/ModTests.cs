@@ -261,4 +261,41 @@ public class ModTests : IClassFixture<Started>
         }
         finally { MelonBase.RegisteredMelons.Remove(copy); }
     }
+
+    [Fact]
+    public void GunIsSortedIntoItsKindByName()
+    {
+        Assert.Equal(GunKind.Pistol, GunTypes.OfWell(Well, Host.Mags[0], out string name, out string how));
+        Assert.Equal("Pistol", name);
+        Assert.Contains("name", how);
+    }
+
+    [Fact]
+    public void StuckMagIsPushedThroughByTheHoldingHand()
+    {
+        Fresh();
+        float chance = Prefs.StuckChance.Value;
+        Prefs.StuckChance.Value = 1f;
+        int stuck = Stats.Stuck, through = Stats.StuckThrough;
+        try { Host.PushIn(Host.Left, Host.Mags[1]); }
+        finally { Prefs.StuckChance.Value = chance; }
+        Assert.Equal(stuck + 1, Stats.Stuck);
+        Assert.Equal(through + 1, Stats.StuckThrough);
+        Assert.True(Host.Mags[1].isMagazineInserted);
+    }
+
+    [Fact]
+    public void MagWithItsOwnSlideIsLeftToIt()
+    {
+        Fresh();
+        var mag = Host.Mags[2];
+        var part = new GameObject("slide_system");
+        part.transform.SetParent(mag.transform);
+        try
+        {
+            Host.BringTo(Host.Left, mag, 20);
+            Assert.False(Rails.IsRailed(mag.magazinePlug));
+        }
+        finally { part.name = "gone"; Builtins.ClearLevel(); }
+    }
 }
