@@ -168,7 +168,9 @@ public class ModTests : IClassFixture<Started>
         Prefs.Init();
     }
 
-    static Page MenuPage(string name) => Page.Root.Find<Page>("Mag Slide").Find<Page>(name);
+    static Page MagSlidePage => Page.Root.Find<Page>("Mag Slide");
+
+    static Page MenuPage(string name) => MagSlidePage.Find<Page>(name);
 
     [Fact]
     public void PoseButtonCyclesTheSpareMagPosesAndIsSaved()
@@ -193,7 +195,7 @@ public class ModTests : IClassFixture<Started>
     [Fact]
     public void MenuSettingIsSavedAndReadBackAfterARestart()
     {
-        var range = Page.Root.Find<Page>("Mag Slide").Find<FloatElement>("Catch Range (mm)");
+        var range = MagSlidePage.Find<FloatElement>("Catch Range (mm)");
         float was = range.Value;
         range.Change(was == 40f ? 45f : 40f);
         float set = range.Value;
@@ -205,8 +207,7 @@ public class ModTests : IClassFixture<Started>
     [Fact]
     public void ResetSettingsAsksFirstThenPutsBackTheDefaults()
     {
-        var root = Page.Root.Find<Page>("Mag Slide");
-        var range = root.Find<FloatElement>("Catch Range (mm)");
+        var range = MagSlidePage.Find<FloatElement>("Catch Range (mm)");
         range.Change(Prefs.CatchDef * 1000f + 20f);
         MenuPage("Advanced").Find<Page>("Tools").Find<FunctionElement>("Reset Settings").Press();
         Assert.NotEqual(Prefs.CatchDef, Prefs.Catch.Value);
@@ -222,7 +223,7 @@ public class ModTests : IClassFixture<Started>
         var mag = Host.Mags[1];
         Host.BringTo(Host.Left, mag, 20);
         Assert.True(Rails.IsRailed(mag.magazinePlug));
-        var toggle = Page.Root.Find<Page>("Mag Slide").Find<BoolElement>("Mag Slide");
+        var toggle = MagSlidePage.Find<BoolElement>("Mag Slide");
         toggle.Toggle();
         try
         {
