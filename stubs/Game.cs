@@ -426,6 +426,8 @@ namespace Il2CppSLZ.Marrow
             _lastSocket = socket;
             _isEnterTransition = true;
             _isExitTransition = false;
+            // The socket holds the plug from the start of its way in.
+            socket.LockedPlug = this;
         }
 
         /// <summary>The plug is put straight into its locked place.</summary>

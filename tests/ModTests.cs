@@ -299,4 +299,37 @@ public class ModTests : IClassFixture<Started>
         }
         finally { part.name = "gone"; Builtins.ClearLevel(); }
     }
+
+    [Fact]
+    public void ShellHeldToALoadingPortSlidesAndClicksIn()
+    {
+        Fresh();
+        // The pistol's well made a loading port with an empty tube.
+        var tube = new Il2CppSLZ.Marrow.Data.MagazineData { name = "Tube", platform = "9mm", rounds = 6 };
+        Host.Gun.internalMagazine = tube;
+        Host.Gun.MagazineState = new Il2CppSLZ.Marrow.MagazineState { magazineData = tube };
+        Hooking.RaiseLevelLoaded(new LevelInfo { title = "Shotgun" });
+        int shells = Stats.Shells;
+        try
+        {
+            var shell = Host.Mags[1];
+            Transform port = Host.Socket.transform;
+            // A shell goes in with its plug's +X along the port's way in.
+            shell.transform.rotation = port.rotation * Quaternion.Euler(0f, 0f, 180f);
+            Host.Left.transform.position = shell.grip.targetTransform.position;
+            Host.Grab(Host.Left, shell.grip);
+            var rb = shell.GetComponent<Rigidbody>();
+            Vector3 plugOff = shell.magazinePlug.transform.position - shell.transform.position;
+            Host.Carry(Host.Left, rb, port.position + port.right * 0.1f - plugOff, 20);
+            Host.Carry(Host.Left, rb, port.position - port.right * 0.08f - plugOff, 15);
+            Assert.Equal(shells + 1, Stats.Shells);
+            Assert.Equal(shell.magazinePlug, Host.Socket.LockedPlug);
+        }
+        finally
+        {
+            Host.Gun.internalMagazine = null;
+            Host.Gun.MagazineState = null;
+            Hooking.RaiseLevelLoaded(new LevelInfo { title = "Test" });
+        }
+    }
 }
