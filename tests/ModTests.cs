@@ -332,4 +332,25 @@ public class ModTests : IClassFixture<Started>
             Hooking.RaiseLevelLoaded(new LevelInfo { title = "Test" });
         }
     }
+
+    [Fact]
+    public void EjectedMagFromASidewaysWellLosesItsPush()
+    {
+        Host.Gun.transform.rotation = Quaternion.Euler(0f, 0f, 90f);
+        try
+        {
+            Fresh();
+            var mag = Host.Mags[0];
+            Host.PushIn(Host.Left, mag);
+            Host.LetGo(Host.Left);
+            int drops = Stats.GentleDrops;
+            // The game's eject throws the mag out of the well.
+            var rb = mag.GetComponent<Rigidbody>();
+            rb.velocity = Host.Socket.transform.right * 3f;
+            Host.Socket.EjectMagazine();
+            Assert.Equal(drops + 1, Stats.GentleDrops);
+            Assert.Equal(Vector3.zero, rb.velocity);
+        }
+        finally { Host.Gun.transform.rotation = Quaternion.identity; }
+    }
 }
