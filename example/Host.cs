@@ -173,11 +173,12 @@ public static class Host
     }
 
     /// <summary>The hand takes the mag, carries it under the well lined up with it, and pushes
-    /// it in along the well axis, fast enough to pass a stick point.</summary>
-    public static void PushIn(Hand hand, Magazine mag)
+    /// it in along the well axis, fast enough to pass a stick point. A mag goes in turned like the
+    /// well; a shell at a loading port is turned a half turn more, its plug's +X along the way in.</summary>
+    public static void PushIn(Hand hand, Magazine mag, bool shell = false)
     {
         Transform well = Socket.transform;
-        mag.transform.rotation = well.rotation;
+        mag.transform.rotation = shell ? well.rotation * Quaternion.Euler(0f, 0f, 180f) : well.rotation;
         hand.transform.position = mag.grip.targetTransform.position;
         Grab(hand, mag.grip);
         Rigidbody rb = mag.GetComponent<Rigidbody>();

@@ -313,15 +313,7 @@ public class ModTests : IClassFixture<Started>
         try
         {
             var shell = Host.Mags[1];
-            Transform port = Host.Socket.transform;
-            // A shell goes in with its plug's +X along the port's way in.
-            shell.transform.rotation = port.rotation * Quaternion.Euler(0f, 0f, 180f);
-            Host.Left.transform.position = shell.grip.targetTransform.position;
-            Host.Grab(Host.Left, shell.grip);
-            var rb = shell.GetComponent<Rigidbody>();
-            Vector3 plugOff = shell.magazinePlug.transform.position - shell.transform.position;
-            Host.Carry(Host.Left, rb, port.position + port.right * 0.1f - plugOff, 20);
-            Host.Carry(Host.Left, rb, port.position - port.right * 0.08f - plugOff, 15);
+            Host.PushIn(Host.Left, shell, shell: true);
             Assert.Equal(shells + 1, Stats.Shells);
             Assert.Equal(shell.magazinePlug, Host.Socket.LockedPlug);
         }
