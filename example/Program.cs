@@ -63,6 +63,18 @@ for (int i = 0; i < 20; i++) { Host.Left.transform.position += new UnityEngine.V
 for (int i = 0; i < 100; i++) Host.Frame();
 MelonLoader.MelonLogger.Output($"[host] palmed and handed off: left hand holds {Host.Left.m_CurrentAttachedGO?.name}");
 
+// A mag let go part way up the rail: the loading hand gets its collisions back while the mag rides.
+Host.LetGo(Host.Left);
+Host.Socket.EjectMagazine();
+for (int i = 0; i < 30; i++) Host.Frame();
+var third = Host.Mags[1];
+Host.BringTo(Host.Left, third, 20);
+Host.Carry(Host.Left, third.GetComponent<UnityEngine.Rigidbody>(), third.transform.position - Host.Socket.transform.right * 0.03f, 5);
+MelonLoader.MelonLogger.Output($"[host] on the rail, held: hand collisions {Host.Left.rb.detectCollisions}");
+Host.LetGo(Host.Left);
+for (int i = 0; i < 20; i++) Host.Frame();
+MelonLoader.MelonLogger.Output($"[host] let go on the rail: railed {MagSlide.Rails.IsRailed(third.magazinePlug)}, hand collisions {Host.Left.rb.detectCollisions}");
+
 // Switch Mag Slide off and on again from its menu page.
 var toggle = page?.Find<BoolElement>("Mag Slide");
 toggle?.Toggle();

@@ -579,6 +579,12 @@ internal static partial class Rails
         bool held = Grips.HeldLocally(plug);
         if (held)
             rail.EverHeld = true;
+        else if (rail.EverHeld && !rail.HandsFreed)
+        {
+            // The rail's hand let go: its bodies come back after HandRestoreDelay.
+            rail.HandsFreed = true;
+            rail.HandRestoreAt = Now + HandRestoreDelay;
+        }
         if (DropForNewMag(w, rail))
             return;
         PassThroughHeld(rail);
@@ -587,10 +593,17 @@ internal static partial class Rails
             FinishHandRestore(rail);
         // The ease onto the centreline runs first; when it ends the soft joint is swapped for a
         // hard one.
-        if (rail.Settling && StepEase(w, rail, held) && !Land(w, rail))
+        if (rail.Settling && StepEase(w, rail, held))
         {
-            Release(w, "the slide joint could not be rebuilt");
-            return;
+            if (!Land(w, rail))
+            {
+                Release(w, "the slide joint could not be rebuilt");
+                return;
+            }
+            // The rebuilt joint gets the stick point's stop, and a parked mag its lock point.
+            ReSnag(w, rail);
+            if (rail.Parked)
+                Repark(rail, w.GunRb.transform);
         }
         HoldRotation(w, rail);
         if (!HoldLine(w, rail, held, out float t, out float latErr))
@@ -2229,9 +2242,11 @@ internal static partial class Rails
                     continue;
                 try
                 {
-                    // Reapplies the mag-gun ignores and the mag-hand setup on every live rail.
+                    // Reapplies the mag-gun ignores, the mag-hand setup and the pass-through pairs on
+                    // every live rail.
                     Grips.SetMagGunIgnores(rail, true);
                     Grips.ReapplyMagHand(rail);
+                    ReassertPass(rail);
                 }
                 catch
                 {

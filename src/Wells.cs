@@ -1780,6 +1780,8 @@ namespace MagSlide
             _pullHand = hand.Pointer;
             _pullMag = mag == null ? IntPtr.Zero : mag.Pointer;
             _pullAt = Time.unscaledTime;
+            // A mag riding a rail is let go of it, so the pull takes it.
+            if (mag != null && mag.magazinePlug != null) Rails.RequestFree(mag.magazinePlug);
             if (L.Tracing && Time.unscaledTime >= _nextPullLog) { _nextPullLog = Time.unscaledTime + 1f; L.T($"PULL     force pull of '{Names.Of(pull)}'"); }
         }
 

@@ -37,15 +37,19 @@ public class ModTests : IClassFixture<Started>
     /// and the gun in the right hand.</summary>
     static void Fresh()
     {
-        if (Host.Socket.LockedPlug != null) Host.Socket.EjectMagazine();
-        Host.LetGo(Host.Left);
-        Host.LetGo(Host.Right);
-        for (int i = 0; i < Host.Mags.Length; i++)
+        // Twice: a palmed spare is handed into the hand that lets go, and let go on the second pass.
+        for (int pass = 0; pass < 2; pass++)
         {
-            Host.Mags[i].transform.position = new Vector3(-0.3f, 1f, 0.4f + 0.2f * i);
-            Host.Mags[i].GetComponent<Rigidbody>().velocity = Vector3.zero;
+            if (Host.Socket.LockedPlug != null) Host.Socket.EjectMagazine();
+            Host.LetGo(Host.Left);
+            Host.LetGo(Host.Right);
+            for (int i = 0; i < Host.Mags.Length; i++)
+            {
+                Host.Mags[i].transform.position = new Vector3(-0.3f, 1f, 0.4f + 0.2f * i);
+                Host.Mags[i].GetComponent<Rigidbody>().velocity = Vector3.zero;
+            }
+            for (int i = 0; i < 30; i++) Host.Frame();
         }
-        for (int i = 0; i < 30; i++) Host.Frame();
         Host.Grab(Host.Right, Host.Gun.triggerGrip);
         Host.Frame();
     }
@@ -328,7 +332,7 @@ public class ModTests : IClassFixture<Started>
     [Fact]
     public void EjectedMagFromASidewaysWellLosesItsPush()
     {
-        Host.Gun.transform.rotation = Quaternion.Euler(0f, 0f, 90f);
+        Host.Gun.transform.rotation = Quaternion.Euler(0f, 0f, -90f);
         try
         {
             Fresh();
@@ -344,5 +348,35 @@ public class ModTests : IClassFixture<Started>
             Assert.Equal(Vector3.zero, rb.velocity);
         }
         finally { Host.Gun.transform.rotation = Quaternion.identity; }
+    }
+
+    [Fact]
+    public void RailHandThatLetsGoPartWayGetsItsCollisionsBack()
+    {
+        Fresh();
+        var mag = Host.Mags[1];
+        Transform well = Host.Socket.transform;
+        Host.BringTo(Host.Left, mag, 20);
+        Vector3 plugOff = mag.magazinePlug.transform.position - mag.transform.position;
+        Host.Carry(Host.Left, mag.GetComponent<Rigidbody>(), well.position - well.right * 0.02f - plugOff, 5);
+        Assert.False(Host.Left.rb.detectCollisions);
+        Host.LetGo(Host.Left);
+        for (int i = 0; i < 20; i++) Host.Frame();
+        Assert.True(Rails.IsRailed(mag.magazinePlug));
+        Assert.True(Host.Left.rb.detectCollisions);
+    }
+
+    [Fact]
+    public void ForcePullTakesAMagOffTheRail()
+    {
+        Fresh();
+        var mag = Host.Mags[1];
+        Host.BringTo(Host.Left, mag, 20);
+        Host.LetGo(Host.Left);
+        Host.Left.transform.position = Host.Socket.transform.position + new Vector3(-0.5f, 0f, 0f);
+        mag.grip.GetComponent<Il2CppSLZ.Marrow.ForcePullGrip>().Pull(Host.Left);
+        for (int i = 0; i < 20; i++) Host.Frame();
+        Assert.False(Rails.IsRailed(mag.magazinePlug));
+        Assert.False(mag.isMagazineInserted);
     }
 }
