@@ -152,6 +152,8 @@ public static class Host
         Mod.OnFixedUpdate();
         Mod.OnUpdate();
         Mod.OnLateUpdate();
+        // The game's exit transition ends: the plug on its way out is let go.
+        if (Socket.LockedPlug is AlignPlug outgoing && outgoing._isExitTransition) outgoing.EjectPlug();
     }
 
     /// <summary>A hand grabs a grip as the game's grab does: hover, then confirm.</summary>

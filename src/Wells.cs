@@ -1185,8 +1185,21 @@ namespace MagSlide
             // Example: at now = 10 s, the gun's hold is looked for from 10.35 s, and the watch
             // gives up at 11 s.
             w.LateKeepHand = hand;
-            w.LateKeepAt = now + 0.35f;
-            w.LateKeepGiveUp = now + 1f;
+            w.LateKeepAt = now + LateKeepDelay;
+            w.LateKeepGiveUp = now + LateKeepGiveUp;
+        }
+
+        // The watch, ticked with the well: the gun's own hold taking the watched hand (not onto the
+        // mag grip) is learned, as a take during the keep is.
+        private static void TickLateKeep(Well w, float now)
+        {
+            Hand hand = Grips.LocalHandByPtr(w.LateKeepHand);
+            if (hand == null || now >= w.LateKeepGiveUp) { w.LateKeepHand = IntPtr.Zero; return; }
+            if (now < w.LateKeepAt || w.KeptHand == w.LateKeepHand) return;
+            if (!Grips.HoldsGunPart(hand, w.GunRb, SeatedMag(w, out _)) || Grips.HandOnGrip(hand, w.Socket.proxyGrip)) return;
+            w.LateKeepHand = IntPtr.Zero;
+            if (L.Tracing) L.T($"KEEP     '{Names.Of(w.Socket)}' the gun's own mag hold took the hand late");
+            LearnGunHold(w, hand);
         }
 
         // record which local hand held the mag at the click, and whether its own palm was active.
@@ -1720,6 +1733,7 @@ namespace MagSlide
                 if (locked == null) KeepToEject(w);
                 else TickKeep(w, now);
             }
+            if (w.LateKeepHand != IntPtr.Zero) TickLateKeep(w, now);
         }
 
         //  Hand Stays On Mag: the hand that clicked the mag in, still gripping, is moved from the mag
@@ -1730,6 +1744,9 @@ namespace MagSlide
             AmmoPlug plug = locked.TryCast<AmmoPlug>();
             Magazine mag = plug == null ? null : plug.magazine;
             if (hand == null || mag == null || w.GunRb == null || Grips.GripForce(hand) < KeepMinGrip) return;
+            // A hand that just came off the gun, or that the gun's own hold will take, is watched
+            // for the gun's hold taking it late.
+            if (HandCameOffGun(w, hand, mag, now) || GunHoldWillTake(Grips.GunHand(w), hand)) WatchGunHold(w, hand.Pointer, now);
             if (w.GunHoldGO != IntPtr.Zero || Builtins.MagHasOwnSlide(mag, plug.GetInstanceID())) return;
             // A hand palming a spare (ours, or the mag's own palm) stays free to take the spare.
             if (Palms.Has(hand.Pointer) || w.ClickOwnPalm) return;

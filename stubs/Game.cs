@@ -398,11 +398,14 @@ namespace Il2CppSLZ.Marrow
                     while (g.GetHand() is Hand h) g.ForceDetach(h);
         }
 
-        /// <summary>The eject button: the locked mag is let go.</summary>
+        /// <summary>The eject button: the locked mag is let go. A mag held by its mag grip first goes
+        /// through the exit transition, the hand riding out with it; the host's frame ends it.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void EjectMagazine()
         {
-            if (LockedPlug is AlignPlug p) p.EjectPlug();
+            if (LockedPlug is not AlignPlug p) return;
+            if (proxyGrip != null && proxyGrip.GetHand() != null) p._isExitTransition = true;
+            else p.EjectPlug();
         }
     }
 

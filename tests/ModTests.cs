@@ -98,6 +98,20 @@ public class ModTests : IClassFixture<Started>
     }
 
     [Fact]
+    public void KeptHandIsHandedTheEjectedMag()
+    {
+        Fresh();
+        var mag = Host.Mags[2];
+        Host.PushIn(Host.Left, mag);
+        for (int i = 0; i < 40; i++) Host.Frame();
+        Assert.Equal(Host.Left.Pointer, Well.KeptHand);
+        Host.Socket.EjectMagazine();
+        Host.Frame();
+        Assert.False(mag.isMagazineInserted);
+        Assert.Same(mag.grip.gameObject, Host.Left.m_CurrentAttachedGO);
+    }
+
+    [Fact]
     public void FixStuckHandsPutsHandBodiesBackOn()
     {
         Fresh();
