@@ -641,8 +641,11 @@ internal static partial class Rails
             {
                 if (!rail.SnagHit) { rail.SnagHit = true; Stats.Stuck++; }
                 float push = AxialForce(w, rail);
-                if (held && (push >= SnagSlapForce || speed >= SnagSlapSpeed || push >= HeldForcePass))
+                bool hard = push >= SnagSlapForce || speed >= SnagSlapSpeed;
+                if (held && ((hard && Prefs.StuckByHold) || push >= HeldForcePass))
                     PassSnag(w, rail, "pushed through", false);
+                else if (!held && hard && Prefs.StuckByHand)
+                    PassSnag(w, rail, "slapped through", true);
                 else if (held && Now >= rail.NextSnagBuzz)
                 {
                     rail.NextSnagBuzz = Now + SnagBuzzEvery;

@@ -202,6 +202,7 @@ namespace MagSlide
             // hooks do not register it again.
             _map[id] = w;
             _dirty = true;
+            try { Builtins.Prime(w); } catch { }
 
             // The trace line is built only when tracing is on, so the string work is skipped
             // otherwise.
@@ -1836,13 +1837,14 @@ namespace MagSlide
         }
 
         //  The eject postfix: a kept hand ends on the same beat, the ejected mag loses its push and,
-        //  when it is still up the well, rides out on the rail.
+        //  when it is still up the well, rides out on the rail. With Mag Slide off the eject is left to
+        //  the game.
         internal static void OnEjectPlug(AlignPlug plug)
         {
             AmmoPlug ap = plug == null ? null : plug.TryCast<AmmoPlug>();
             AmmoSocket s = ap == null || ap._lastSocket == null ? null : ap._lastSocket.TryCast<AmmoSocket>();
             Well w = s == null ? null : Get(s);
-            if (w == null) return;
+            if (w == null || Prefs.Slide == null || !Prefs.Slide.Value) return;
             if (ap.magazine != null) w.LastMag = ap.magazine;
             if (w.KeptHand != IntPtr.Zero) KeepToEject(w);
             DisarmRegrab(w);

@@ -128,10 +128,11 @@ namespace Il2CppSLZ.Marrow
         }
         public void SetTargetInWorld(Hand hand, Vector3 position, Quaternion rotation)
             => GetHandState(hand).target = new SimpleTransform { position = position, rotation = rotation };
-        public void OnHandHoverBegin(Hand hand, bool isFar)
+        /// <summary>The hand starts to hover the grip; instant is a hand already at it, as its
+        /// grab's confirm is instant.</summary>
+        public void OnHandHoverBegin(Hand hand, bool isInstant)
         {
-            if (hand == null) return;
-            if (isFar) hand.farHoveringReciever = this; else hand.HoveringReceiver = this;
+            if (hand != null) hand.HoveringReceiver = this;
         }
 
         /// <summary>The grab: the hand is joined to the host's body at its current pose and attached.</summary>

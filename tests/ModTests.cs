@@ -304,6 +304,48 @@ public class ModTests : IClassFixture<Started>
     }
 
     [Fact]
+    public void OnOpenHandAStuckMagPassesOnlyWhenLetGoAndSlappedIn()
+    {
+        Fresh();
+        var mag = Host.Mags[1];
+        float chance = Prefs.StuckChance.Value;
+        Prefs.StuckChance.Value = 1f;
+        Prefs.StuckWayKey.Value = "OpenHand";
+        try
+        {
+            Host.PushIn(Host.Left, mag);
+            Assert.False(mag.isMagazineInserted);
+            Host.LetGo(Host.Left);
+            Vector3 inward = -Host.Socket.transform.right * 0.03f;
+            mag.transform.position -= inward;
+            Host.Frame();
+            mag.transform.position += inward;
+            for (int i = 0; i < 5; i++) Host.Frame();
+            Assert.True(mag.isMagazineInserted);
+        }
+        finally { Prefs.StuckChance.Value = chance; Prefs.StuckWayKey.Value = "Either"; }
+    }
+
+    [Fact]
+    public void WithMagSlideOffTheEjectIsLeftToTheGame()
+    {
+        Fresh();
+        var mag = Host.Mags[0];
+        Host.PushIn(Host.Left, mag);
+        Host.LetGo(Host.Left);
+        var toggle = MagSlidePage.Find<BoolElement>("Mag Slide");
+        toggle.Toggle();
+        try
+        {
+            Host.Frame();
+            Host.Socket.EjectMagazine();
+            Host.Frame();
+            Assert.False(Rails.IsRailed(mag.magazinePlug));
+        }
+        finally { toggle.Toggle(); Host.Frame(); }
+    }
+
+    [Fact]
     public void MagWithItsOwnSlideIsLeftToIt()
     {
         Fresh();
