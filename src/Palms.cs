@@ -2742,6 +2742,7 @@ namespace MagSlide
             }
             catch { }
             if (drop) ClearOfHand(p);
+            if (why != null) Ended(p, why);
             if (why != null && L.Tracing) L.T("PALM     '" + Names.Of(p.Spare) + "' let go: " + why);
         }
 
@@ -2812,13 +2813,34 @@ namespace MagSlide
                 float gap = Vector3.Distance(spareAt, mainAt) - mb.HalfSide - sb.HalfSide;
                 if (gap > reach) continue;
                 Rigidbody srb = spare.GetComponent<Rigidbody>();
-                if (srb == null || CanTake(spare, srb, hand) != null) continue;
+                if (srb == null) continue;
+                string why = CanTake(spare, srb, hand);
+                if (why != null) { Refused(spare, why, now, hand); continue; }
                 if (Take(hand, left, main, mainHost, mainRb, spare, srb, mb, (spareAt + mainAt) * 0.5f, now)) return;
             }
             if (!PouchOn || _pouchReq != null) return;
             _pouches ??= FindPouches();
             InventoryAmmoReceiver pouch = NearestPouch(mainAt, out float dist);
-            if (pouch != null && dist <= PouchReach) Ask(hand, left, main, mainHost, mainRb, mb, pouch, now);
+            if (PouchArmed(left ? _armL : _armR, main, mb, pouch, dist, now)) Ask(hand, left, main, mainHost, mainRb, mb, pouch, now);
+        }
+
+        // The hand's mag is armed near the pouch (within PouchArm, its bottom pointing in); the pouch
+        // is asked once the mag has stayed within PouchReach for PouchDwell, once per arming.
+        private static bool PouchArmed(PouchArming arm, Magazine main, Box mb, InventoryAmmoReceiver pouch, float dist, float now)
+        {
+            if (arm.Main != main.Pointer) { arm.Main = main.Pointer; arm.Armed = false; arm.NearSince = -1f; }
+            Transform t = main.transform;
+            Vector3 top = t.TransformPoint(mb.Center + mb.Up * mb.HalfLen);
+            bool pointsIn = pouch != null && Vector3.Dot(-t.TransformDirection(mb.Up), (PouchPoint(pouch) - top).normalized) >= PouchCos;
+            if (!pointsIn || dist > PouchArm) { arm.Armed = false; arm.NearSince = -1f; return false; }
+            // Asked already in this arming: it waits for the mag to leave.
+            if (!arm.Armed && arm.NearSince >= 0f) return false;
+            arm.Armed = true;
+            if (dist > PouchReach) { arm.NearSince = -1f; return false; }
+            if (arm.NearSince < 0f) arm.NearSince = now;
+            if (now - arm.NearSince < PouchDwell) return false;
+            arm.Armed = false;
+            return true;
         }
 
         private static void Dropped(Palm p, string why)

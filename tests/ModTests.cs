@@ -37,19 +37,22 @@ public class ModTests : IClassFixture<Started>
     /// and the gun in the right hand.</summary>
     static void Fresh()
     {
-        // Twice: a palmed spare is handed into the hand that lets go, and let go on the second pass.
-        for (int pass = 0; pass < 2; pass++)
+        // Mag Slide off while the scene is put back, so nothing is caught, railed or kept
+        // meanwhile; then the level is loaded again, with no palm left over.
+        Prefs.Slide.Value = false;
+        Host.Frame();
+        if (Host.Socket.LockedPlug != null) Host.Socket.EjectMagazine();
+        Host.LetGo(Host.Left);
+        Host.LetGo(Host.Right);
+        Prefs.Slide.Value = true;
+        Hooking.RaiseLevelLoaded(new LevelInfo { title = "Test" });
+        Host.LetGo(Host.Left);
+        for (int i = 0; i < Host.Mags.Length; i++)
         {
-            if (Host.Socket.LockedPlug != null) Host.Socket.EjectMagazine();
-            Host.LetGo(Host.Left);
-            Host.LetGo(Host.Right);
-            for (int i = 0; i < Host.Mags.Length; i++)
-            {
-                Host.Mags[i].transform.position = new Vector3(-0.3f, 1f, 0.4f + 0.2f * i);
-                Host.Mags[i].GetComponent<Rigidbody>().velocity = Vector3.zero;
-            }
-            for (int i = 0; i < 30; i++) Host.Frame();
+            Host.Mags[i].transform.position = new Vector3(-0.3f, 1f, 0.4f + 0.2f * i);
+            Host.Mags[i].GetComponent<Rigidbody>().velocity = Vector3.zero;
         }
+        for (int i = 0; i < 30; i++) Host.Frame();
         Host.Grab(Host.Right, Host.Gun.triggerGrip);
         Host.Frame();
     }
@@ -177,6 +180,50 @@ public class ModTests : IClassFixture<Started>
         for (int i = 0; i < 100; i++) Host.Frame();
         Assert.Equal(handOffs + 1, Stats.PalmHandOffs);
         Assert.Same(spare.grip.gameObject, Host.Left.m_CurrentAttachedGO);
+    }
+
+    [Fact]
+    public void TouchThatCannotPalmIsToldInLastPalmDetails()
+    {
+        Fresh();
+        var main = Host.Mags[0];
+        var holstered = Host.Mags[1];
+        var holster = new GameObject("Holster");
+        holster.AddComponent<Rigidbody>();
+        holstered.transform.SetParent(holster.transform);
+        try
+        {
+            Host.Left.transform.position = main.grip.targetTransform.position;
+            Host.Grab(Host.Left, main.grip);
+            Host.Carry(Host.Left, main.GetComponent<Rigidbody>(), holstered.transform.position + new Vector3(0, 0, 0.04f), 20);
+            Assert.Contains("Last touch that did not palm: Holster: it is in a holster", Palms.LastReport());
+        }
+        finally { holstered.transform.SetParent(null); }
+    }
+
+    [Fact]
+    public void PouchIsAskedOnceTheMagHasDwelledBottomIn()
+    {
+        Fresh();
+        var main = Host.Mags[0];
+        main.transform.rotation = Quaternion.identity;
+        Host.Left.transform.position = main.grip.targetTransform.position;
+        Host.Grab(Host.Left, main.grip);
+        // A pouch with no mag ready, at the mag's bottom (against its plug's +X): each ask is
+        // refused and logged.
+        var pouch = new GameObject("Pouch").AddComponent<Il2CppSLZ.Marrow.InventoryAmmoReceiver>();
+        pouch.transform.position = main.transform.position - main.magazinePlug.transform.right * 0.06f;
+        Hooking.RaiseLevelLoaded(new LevelInfo { title = "Test" });
+        try
+        {
+            int asked() => MelonLogger.Lines.Count(l => l.Contains("could not palm a mag from the pouch"));
+            int before = asked();
+            for (int i = 0; i < 10; i++) Host.Frame();
+            Assert.Equal(before, asked());
+            for (int i = 0; i < 40; i++) Host.Frame();
+            Assert.Equal(before + 1, asked());
+        }
+        finally { pouch.gameObject.SetActive(false); }
     }
 
     /// <summary>What a restart does to the settings: the file read again into fresh entries.</summary>
