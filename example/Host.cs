@@ -15,6 +15,7 @@ public static class Host
     public static Gun Gun;
     public static AmmoSocket Socket;
     public static Magazine[] Mags;
+    public static ArtRig Art;
 
     /// <summary>MelonLoader's load: find the melon by its assembly's info attribute, create and
     /// register it, then initialize it.</summary>
@@ -51,7 +52,33 @@ public static class Host
         hand.palmPositionTransform = Child(name + " palm", go.transform, Vector3.zero).transform;
         hand.Controller = Add<BaseController>(Child(name + " controller", rig.transform, at));
         hand.Controller._gripForce = 1f;
+        hand.Animator = MakeFingers(go.transform);
         return hand;
+    }
+
+    /// <summary>The hand's drawn bones: a wrist, and three bones a finger along the hand's +Z,
+    /// the index on its +Y side and the thumb beside it.</summary>
+    static HandPoseAnimator MakeFingers(Transform hand)
+    {
+        var wrist = Child("wrist", hand, new Vector3(0f, 0f, -0.05f)).transform;
+        var an = Add<HandPoseAnimator>(wrist.gameObject);
+        Transform[] Finger(string name, Vector3 knuckle, Vector3 step)
+        {
+            var b1 = Child(name + "1", wrist, knuckle).transform;
+            var b2 = Child(name + "2", b1, step).transform;
+            return new[] { b1, b2, Child(name + "3", b2, step * 0.75f).transform };
+        }
+        var f = Finger("thumb", new Vector3(0.01f, 0.03f, 0.03f), new Vector3(0f, 0.012f, 0.022f));
+        (an.thumb1, an.thumb2, an.thumb3) = (f[0], f[1], f[2]);
+        f = Finger("index", new Vector3(0f, 0.025f, 0.08f), new Vector3(0f, 0f, 0.035f));
+        (an.index1, an.index2, an.index3) = (f[0], f[1], f[2]);
+        f = Finger("middle", new Vector3(0f, 0.008f, 0.085f), new Vector3(0f, 0f, 0.038f));
+        (an.middle1, an.middle2, an.middle3) = (f[0], f[1], f[2]);
+        f = Finger("ring", new Vector3(0f, -0.008f, 0.082f), new Vector3(0f, 0f, 0.035f));
+        (an.ring1, an.ring2, an.ring3) = (f[0], f[1], f[2]);
+        f = Finger("pinky", new Vector3(0f, -0.024f, 0.075f), new Vector3(0f, 0f, 0.028f));
+        (an.pinky1, an.pinky2, an.pinky3) = (f[0], f[1], f[2]);
+        return an;
     }
 
     static Magazine MakeMag(string name, Vector3 at, MagazineData data)
@@ -72,6 +99,9 @@ public static class Host
         mag.grip.targetTransform = gripGo.transform;
         Add<ForcePullGrip>(gripGo);
         // The plug sits at the mag's -X end, the end that goes into the well first.
+        // The knock a mag makes against another.
+        var sfx = Add<Il2CppSLZ.Marrow.Audio.ImpactSFX>(go);
+        sfx.impactSoft = new[] { new AudioClip { name = name + " knock" } };
         var plug = Add<AmmoPlug>(Child(name + " plug", go.transform, new Vector3(-0.06f, 0f, 0f)));
         plug.magazine = mag;
         plug.host = host;
@@ -88,6 +118,10 @@ public static class Host
         Player.Head = Child("Head", rigGo.transform, new Vector3(0f, 1.6f, 0f)).transform;
         Left = Player.LeftHand = MakeHand("Left Hand", rig, new Vector3(-0.2f, 1.2f, 0.3f));
         Right = Player.RightHand = MakeHand("Right Hand", rig, new Vector3(0.2f, 1.2f, 0.3f));
+        // The rig's drawing of the hands, run by the game each frame.
+        Art = Add<ArtRig>(Child("Art Rig", rigGo.transform, Vector3.zero));
+        Art._leftAnimatorHand = Left.Animator;
+        Art._rightAnimatorHand = Right.Animator;
 
         var data = new MagazineData { name = "Mag 9mm", platform = "9mm", rounds = 15 };
         var gunGo = new GameObject("Pistol");
@@ -152,6 +186,7 @@ public static class Host
         Mod.OnFixedUpdate();
         Mod.OnUpdate();
         Mod.OnLateUpdate();
+        Art.ArtOutputUpdate();
         // The game's exit transition ends: the plug on its way out is let go.
         if (Socket.LockedPlug is AlignPlug outgoing && outgoing._isExitTransition) outgoing.EjectPlug();
     }

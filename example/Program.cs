@@ -62,6 +62,8 @@ Host.PushIn(Host.Left, mag);
 for (int i = 0; i < 20; i++) { Host.Left.transform.position += new UnityEngine.Vector3(0, -0.01f, 0); Host.Frame(); }
 for (int i = 0; i < 100; i++) Host.Frame();
 MelonLoader.MelonLogger.Output($"[host] palmed and handed off: left hand holds {Host.Left.m_CurrentAttachedGO?.name}");
+// Fingers Hold Spare and Clack When Mags Meet: the fingers on the spare, and the knocks heard.
+MelonLoader.MelonLogger.Output($"[host] last palm: {MagSlide.Palms.LastReport().Replace("\n", "; ")}; mags clacked {Il2CppSLZ.Marrow.Audio.Audio3dManager.played.Count} time(s)");
 
 // A mag let go part way up the rail: the loading hand gets its collisions back while the mag rides.
 Host.LetGo(Host.Left);
