@@ -98,10 +98,10 @@ public static class Host
         mag.grip = Add<Grip>(gripGo);
         mag.grip.targetTransform = gripGo.transform;
         Add<ForcePullGrip>(gripGo);
-        // The plug sits at the mag's -X end, the end that goes into the well first.
         // The knock a mag makes against another.
         var sfx = Add<Il2CppSLZ.Marrow.Audio.ImpactSFX>(go);
         sfx.impactSoft = new[] { new AudioClip { name = name + " knock" } };
+        // The plug sits at the mag's -X end, the end that goes into the well first.
         var plug = Add<AmmoPlug>(Child(name + " plug", go.transform, new Vector3(-0.06f, 0f, 0f)));
         plug.magazine = mag;
         plug.host = host;

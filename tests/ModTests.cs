@@ -213,7 +213,6 @@ public class ModTests : IClassFixture<Started>
         // refused and logged.
         var pouch = new GameObject("Pouch").AddComponent<Il2CppSLZ.Marrow.InventoryAmmoReceiver>();
         pouch.transform.position = main.transform.position - main.magazinePlug.transform.right * 0.06f;
-        Hooking.RaiseLevelLoaded(new LevelInfo { title = "Test" });
         try
         {
             int asked() => MelonLogger.Lines.Count(l => l.Contains("could not palm a mag from the pouch"));
