@@ -115,7 +115,7 @@ internal static class Geom
         if (now < w.NextGeomTry) return false;
         // The next retry time is set before Derive runs, so a Derive that keeps failing is not
         // repeated every frame.
-        w.NextGeomTry = now + (w.RigRefused ? PortLenMax : 0.5f);
+        w.NextGeomTry = now + (w.RigRefused ? 0.15f : 0.5f);
         return Derive(w);
     }
 

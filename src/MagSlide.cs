@@ -45,7 +45,7 @@ namespace MagSlide
                 $"{Parks} parked, {Breakouts} pushed loose by hand, {SwingsIgnored} gun swings ignored | " +
                 $"{NativeLoads} loaded by the game's own magnet, {Evicted} hovering mags let go, {Regrips} grips re-seated | " +
                 $"{SwapsGuarded} swaps guarded, {HandsKept} hands kept on the mag, {Regrabs} grabbed back into the hold, {HoldsLeftToGun} left to the gun's own mag hold | " +
-                $"{Palmed} mags palmed ({PouchPalms} from the pouch), {PalmHandOffs} palmed mags put in the hand, {PalmHandOffsFailed} could not be, {PalmDrops} dropped with an open hand, {PulledIntoKept} kept hands let go for a mag pulled into them, {OldMagsDropped} old mags dropped out for a new one | " +
+                $"{Palmed} mags palmed ({PouchPalms} from the pouch), {PalmHandOffs} palmed mags put in the hand, {PalmHandOffsFailed} could not be, {PalmDrops} dropped with an open hand, {PulledIntoKept} kept hands let go for a mag pulled into them, {PalmTakes} taken out of the palm by the other hand, {OldMagsDropped} old mags dropped out for a new one | " +
                 $"{Shells} shells slid in, {Stuck} mags stuck ({StuckThrough} pushed through), {GentleDrops} ejects dropped gently");
             L.M("settings: " + Prefs.Summary());
             // Zeroing right after logging keeps a later report from counting the same events

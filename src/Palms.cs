@@ -4231,7 +4231,7 @@ namespace MagSlide
                     {
                         done = false;
                     }
-                    else if (Grips.HandEmpty(hand) && Grips.HandClosed(hand) && spare.gameObject.activeInHierarchy && !spare.isMagazineInserted && host.GetHand(0) == null
+                    else if (Grips.HandEmpty(hand) && Grips.HandClosed(hand) && spare.gameObject.activeInHierarchy && !spare.isMagazineInserted && host.GetHand(0) == null && host.GetHand(1) == null
                              && (spare.transform.position - hand.transform.position).magnitude < PullBackstopReach)
                     {
                         bool grabbed = Grips.VanillaGrab(hand, spare.grip);

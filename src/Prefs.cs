@@ -410,6 +410,7 @@ namespace MagSlide
         {
             // Each default is written straight to Value without clamping. That holds because every
             // Def lies inside its range.
+            Slide.Value = true;
             Catch.Value = CatchDef;
             Depth.Value = DepthDef;
             Friction.Value = FrictionDef;

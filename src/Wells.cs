@@ -405,6 +405,7 @@ namespace MagSlide
                     if (w.Rail != null) Rails.Release(w, "despawn");
                     EndKeep(w, "despawn", restoreNow: true);
                     ForgetHolds(w, "despawn");
+                    RestoreHost(w, evenIfSeated: true);
                     // Keeps AsleepCount in step with the records that remain.
                     if (w.Asleep && AsleepCount > 0) AsleepCount--;
                     _map.Remove(id);
@@ -429,6 +430,7 @@ namespace MagSlide
             EndKeep(w, "faulted", restoreNow: true);
             ForgetHolds(w, "faulted");
             RestoreTrigger(w);
+            RestoreHost(w, evenIfSeated: true);
             // After removal, a later Sweep that still finds the socket registers it again as a new
             // record with no faults.
             _map.Remove(w.Id);
