@@ -443,7 +443,7 @@ internal static class Geom
                 return true;
             }
             // across the axis: take the nearest of the six socket axes to the mag's read
-            Vector3 nearest = ((Component)w.Socket).transform.InverseTransformDirection(inSlide).normalized;
+            Vector3 nearest = w.Socket.transform.InverseTransformDirection(inSlide).normalized;
             Vector3 best = Vector3.right;
             float bestDot = -2f;
             foreach (var a in new[] { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back })

@@ -646,12 +646,12 @@ namespace MagSlide
 
             // did the game's own mag pull-out start this settle? If so, stop it and flag it.
             bool ownPullOut = false;
-            try { ownPullOut = ((AlignPlug)plug)._isExitTransition; } catch { }
+            try { ownPullOut = plug._isExitTransition; } catch { }
             if (ownPullOut)
             {
                 // Clearing the flag stops the exit transition. ProxySuppressBroken records that
                 // the suppression path did not catch it.
-                try { ((AlignPlug)plug)._isExitTransition = false; } catch { }
+                try { plug._isExitTransition = false; } catch { }
                 Hooks.ProxySuppressBroken = true;
                 L.W("keep hand: the game's mag pull-out was not suppressed; stopped it by hand. Later keeps hold without the grip pose.");
             }

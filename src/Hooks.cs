@@ -330,7 +330,7 @@ internal static class Hooks
             // from the last one seen starts a new capture.
             int guardPid = 0;
             // If the id can't be read, 0 is used and still goes through the same seen-plug logic.
-            try { guardPid = ((UnityEngine.Object)plug).GetInstanceID(); }
+            try { guardPid = plug.GetInstanceID(); }
             catch { }
             // A new gesture resets the count to 0 and the next line makes it 1; each repeat Saw
             // doesn't flag adds 1, so five calls from one plug leave CaptureCount at 5, which
@@ -417,7 +417,7 @@ internal static class Hooks
                 // A plug that left comes off both per-plug guard lists, so a
                 // returning gesture starts fresh.
                 int guardPid = 0;
-                try { guardPid = ((UnityEngine.Object)plug).GetInstanceID(); }
+                try { guardPid = plug.GetInstanceID(); }
                 catch { }
                 // Forgetting the plug on both lists means the next entry of the same plug counts
                 // as a new gesture.
@@ -440,14 +440,14 @@ internal static class Hooks
             {
                 // TryCast yields null for a plug that isn't an AmmoPlug, which skips both the
                 // last-mag record and the native-load count.
-                var plg = plug == null ? null : plug.TryCast<AmmoPlug>();
-                if (plg != null && plg.magazine != null) w.LastMag = plg.magazine;
+                var ammoPlug = plug == null ? null : plug.TryCast<AmmoPlug>();
+                if (ammoPlug != null && ammoPlug.magazine != null) w.LastMag = ammoPlug.magazine;
                 // A mag held by the player that locked while the rail owns the
                 // well was loaded by the game's own magnet.
-                if (plg != null && Prefs.Slide != null && Prefs.Slide.Value
+                if (ammoPlug != null && Prefs.Slide != null && Prefs.Slide.Value
                     && Wells.RailOwns(w) && !w.SelfLoaderNear
                     && Time.unscaledTime - w.OurInsertAt > 0.3f
-                    && Grips.HeldLocally(plg))
+                    && Grips.HeldLocally(ammoPlug))
                 {
                     // Counted only when every condition holds: Slide on, the rail owns the well,
                     // no self-loader near, more than 0.3 s since our own insert, and the mag held

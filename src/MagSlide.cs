@@ -139,25 +139,25 @@ namespace MagSlide
                 AmmoPlug ap = plug.TryCast<AmmoPlug>();
                 if (ap != null && Builtins.MagHasOwnSlide(ap.magazine, plugId)) return true;
 
-                // new_ only decides whether this refusal is counted and traced, never whether the
+                // fresh only decides whether this refusal is counted and traced, never whether the
                 // swap happens. With no Well it is always true.
-                bool new_ = w == null || w.GuardSeen.Saw(plugId, Time.unscaledTime);
-                float msg = ArrivalSpeed(plug, w);
+                bool fresh = w == null || w.GuardSeen.Saw(plugId, Time.unscaledTime);
+                float speed = ArrivalSpeed(plug, w);
 
                 // The test is strictly greater. With SlamSpeed 2.0, a mag arriving at 2.5 m/s
                 // swaps, while one at exactly 2.0 or at 1.2 m/s is turned away.
-                if (msg > Prefs.SlamSpeed)
+                if (speed > Prefs.SlamSpeed)
                 {
-                    if (new_ && L.Tracing)
-                        L.T($"GUARD    '{Names.Of(__instance)}' slammed in at {msg:F1} m/s: the swap goes ahead");
+                    if (fresh && L.Tracing)
+                        L.T($"GUARD    '{Names.Of(__instance)}' slammed in at {speed:F1} m/s: the swap goes ahead");
                     return true;
                 }
 
-                if (new_)
+                if (fresh)
                 {
                     Stats.SwapsGuarded++;
                     if (L.Tracing)
-                        L.T($"GUARD    '{Names.Of(__instance)}' loaded mag stays in (new mag at {msg:F1} m/s, slam is {Prefs.SlamSpeed:F1})");
+                        L.T($"GUARD    '{Names.Of(__instance)}' loaded mag stays in (new mag at {speed:F1} m/s, slam is {Prefs.SlamSpeed:F1})");
                 }
 
                 _turnedAway = true;

@@ -82,7 +82,7 @@ internal static class Menu
                     // Converts back to meters and keeps it between 1 mm and 80 mm, so a snapped 15
                     // is stored as 0.015. For example 3 snaps to 1, 12 gives 12/5 = 2.4, rounds to
                     // 2 and becomes 10, and 13 gives 2.6, rounds to 3 and becomes 15.
-                    Prefs.Catch.Value = Mathf.Clamp(v2 / 1000f, 0.001f, 0.08f);
+                    Prefs.Catch.Value = Mathf.Clamp(v2 / 1000f, Prefs.CatchMin, Prefs.CatchMax);
                     Prefs.Save();
                 }),
             "How close the top of the mag has to get to the gun before it catches. "
@@ -93,7 +93,7 @@ internal static class Menu
         _depth = Tip(root.CreateFloat("Clicks In At (%)", new Color(0.6f, 1f, 0.6f),
                 Mathf.Round(Prefs.Depth.Value * 100f), 5f, 40f, 100f, v =>
                 {
-                    Prefs.Depth.Value = Mathf.Clamp(v / 100f, 0.4f, 1f);
+                    Prefs.Depth.Value = Mathf.Clamp(v / 100f, Prefs.DepthMin, Prefs.DepthMax);
                     Prefs.Save();
                 }),
             "How far up you push the mag before it clicks in. 100% is all the way. Lower clicks it in sooner.");
@@ -200,7 +200,7 @@ internal static class Menu
         _friction = Tip(feel.CreateFloat("Slide Drag", Color.yellow,
                 Prefs.Friction.Value, 1f, 0f, 20f, v =>
                 {
-                    Prefs.Friction.Value = Mathf.Clamp(v, 0f, 20f); Prefs.Save();
+                    Prefs.Friction.Value = Mathf.Clamp(v, Prefs.FrictionMin, Prefs.FrictionMax); Prefs.Save();
                 }),
             "How much the mag drags as it slides. A mag you let go of gently stays put anyway. "
             + "This sets how far a shoved mag carries on and how freely an ejected mag drops out. 0 is no drag.");
@@ -250,7 +250,7 @@ internal static class Menu
         _strength = Tip(vibes.CreateFloat("Slide Buzz Strength (%)", Color.white,
                 Mathf.Round(Prefs.VibeStrength.Value * 100f), 5f, 5f, 100f, v =>
                 {
-                    Prefs.VibeStrength.Value = Mathf.Clamp(v / 100f, 0.05f, 1f); Prefs.Save();
+                    Prefs.VibeStrength.Value = Mathf.Clamp(v / 100f, Prefs.VibeMin, Prefs.VibeMax); Prefs.Save();
                 }),
             "How strong the buzz is while a mag slides.");
 
@@ -283,7 +283,7 @@ internal static class Menu
         _slam = Tip(guardPage.CreateFloat("Slam To Swap (m/s)", Color.yellow,
                 Prefs.GuardSlam.Value, 0.5f, 1f, 15f, v =>
                 {
-                    Prefs.GuardSlam.Value = Mathf.Clamp(v, 1f, 15f); Prefs.Save();
+                    Prefs.GuardSlam.Value = Mathf.Clamp(v, Prefs.SlamMin, Prefs.SlamMax); Prefs.Save();
                 }),
             "How hard you have to slam a new mag into a loaded gun to swap it anyway. Higher means harder.");
 
@@ -421,7 +421,7 @@ internal static class Menu
         _palmSpeed = Tip(fine.CreateFloat("Spare Mag Speed (%)", new Color(1f, 0.9f, 0.5f),
                 Mathf.Round(Prefs.PalmSpeedK * 100f), 10f, 50f, 200f, v =>
                 {
-                    Prefs.PalmSpeed.Value = Mathf.Clamp(v / 100f, 0.5f, 2f); Prefs.Save();
+                    Prefs.PalmSpeed.Value = Mathf.Clamp(v / 100f, Prefs.PalmSpeedMin, Prefs.PalmSpeedMax); Prefs.Save();
                 }),
             "How fast the spare mag moves into your palm, and into your grip after a reload. Higher is quicker. 100% is normal.");
 
@@ -430,7 +430,7 @@ internal static class Menu
         _palmReach = Tip(fine.CreateFloat("Palm Touch Range (mm)", new Color(1f, 0.85f, 0.7f),
                 Mathf.Round(Prefs.PalmReachM * 1000f), 5f, 10f, 40f, v =>
                 {
-                    Prefs.PalmReach.Value = Mathf.Clamp(v / 1000f, 0.01f, 0.04f); Prefs.Save();
+                    Prefs.PalmReach.Value = Mathf.Clamp(v / 1000f, Prefs.PalmReachMin, Prefs.PalmReachMax); Prefs.Save();
                 }),
             "How close the bottom of your mag has to come to another mag to palm it. Higher palms from further away. Lower means a real touch.");
 
@@ -506,7 +506,7 @@ internal static class Menu
         _shellDepth = Tip(feel.CreateFloat("Shell Clicks In At (mm)", new Color(1f, 0.85f, 0.65f),
                 Mathf.Round(Prefs.ShellDepthM * 1000f), 5f, 30f, 80f, v =>
                 {
-                    Prefs.ShellDepth.Value = Mathf.Clamp(v / 1000f, 0.03f, 0.08f); Prefs.Save();
+                    Prefs.ShellDepth.Value = Mathf.Clamp(v / 1000f, Prefs.ShellDepthMin, Prefs.ShellDepthMax); Prefs.Save();
                 }),
             "How far a shell goes into the loading port before it clicks in. 55 is all the way, so the shell disappears into the gun. "
           + "Lower clicks it in sooner, with part of it still sticking out.");
@@ -553,7 +553,7 @@ internal static class Menu
         _stuckChance = Tip(stuck.CreateFloat("How Often Mags Stick (%)", new Color(1f, 0.75f, 0.75f),
                 Mathf.Round(Prefs.StuckChanceK * 100f), 5f, 5f, 100f, v =>
                 {
-                    Prefs.StuckChance.Value = Mathf.Clamp(v / 100f, 0.05f, 1f); Prefs.Save();
+                    Prefs.StuckChance.Value = Mathf.Clamp(v / 100f, Prefs.StuckChanceMin, Prefs.StuckChanceMax); Prefs.Save();
                 }),
             "How often a mag sticks. 100% means every mag sticks.");
 
@@ -562,7 +562,7 @@ internal static class Menu
         _stuckPush = Tip(stuck.CreateFloat("Push To Unstick (mm)", new Color(1f, 0.85f, 0.75f),
                 Mathf.Round(Prefs.StuckPushM * 1000f), 5f, 10f, 50f, v =>
                 {
-                    Prefs.StuckPush.Value = Mathf.Clamp(v / 1000f, 0.01f, 0.05f); Prefs.Save();
+                    Prefs.StuckPush.Value = Mathf.Clamp(v / 1000f, Prefs.StuckPushMin, Prefs.StuckPushMax); Prefs.Save();
                 }),
             "How much it takes to get a stuck mag through. Higher means you have to push harder, and slap harder with an open hand.");
 

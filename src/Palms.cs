@@ -650,7 +650,7 @@ namespace MagSlide
             // Steps run outward from zero by BaseStep in both signs, and those outside the range
             // are skipped. Pressed, non-thumb: range -40..0, steps = 8, base tried at 0, -5, -10
             // ... -40. Not pressed: range 0..10, steps = 2, base tried at 0, +5, +10.
-            int steps = (int)Math.Round((double)(Math.Max(-baseLo, baseHi) / BaseStep));
+            int steps = (int)Math.Round(Math.Max(-baseLo, baseHi) / BaseStep);
             for (int step = 0; step <= steps; step++)
             {
                 for (int sign = -1; sign <= 1; sign += 2)
@@ -1496,7 +1496,7 @@ namespace MagSlide
             NVector3 mid = NVector3.Zero;
             for (int i = 0; i < _ptsA.Count; i++)
                 mid += _ptsA[i];
-            mid /= (float)_ptsA.Count;
+            mid /= _ptsA.Count;
             if (NVector3.Dot(mid - w, normal) < 0f)
                 normal = -normal;
             float low = float.MaxValue;
@@ -1984,7 +1984,7 @@ namespace MagSlide
                     {
                     }
                 };
-                awaiter.OnCompleted((Il2CppSystem.Action)onDone);
+                awaiter.OnCompleted(onDone);
                 if (L.Tracing)
                     L.T($"POUCH    a '{SafeName(data)}' mag asked for from the pouch ({rounds} rounds of ammo)");
             }
@@ -3755,7 +3755,7 @@ namespace MagSlide
                 List<Collider> cols = new List<Collider>(8);
                 MagSolids(p.Spare, p.SpareRb, cols);
                 if (cols.Count == 0)
-                    AddSolids(cols, (Collider[])spareT.GetComponentsInChildren<Collider>(false));
+                    AddSolids(cols, spareT.GetComponentsInChildren<Collider>(false));
                 if (cols.Count == 0)
                     return null;
                 List<Collider> obstacles = new List<Collider>(16);

@@ -164,7 +164,7 @@ namespace MagSlide
                 // The scan takes the first sphere collider that is a trigger and then stops, in
                 // both branches, so further trigger spheres on the socket are never looked at.
                 // Non-trigger spheres are skipped.
-                Il2CppArrayBase<SphereCollider> cols = ((Component)s).GetComponents<SphereCollider>();
+                Il2CppArrayBase<SphereCollider> cols = s.GetComponents<SphereCollider>();
                 if (cols != null)
                 {
                     for (int i = 0; i < cols.Length; i++)
@@ -303,7 +303,7 @@ namespace MagSlide
                 {
                     // A destroyed or still inactive socket stays asleep. A read that throws is
                     // skipped, and that well is tried again on the next poll.
-                    if (w.Socket == null || !((Component)w.Socket).gameObject.activeInHierarchy) continue;
+                    if (w.Socket == null || !w.Socket.gameObject.activeInHierarchy) continue;
                     alive ??= new();
                     alive.Add(w.Socket);
                 }
@@ -463,10 +463,10 @@ namespace MagSlide
                             // once, so AsleepCount and PollAsleep cover it. If a carried radius
                             // was taken in Register, Sleep's RestoreTrigger also puts the original
                             // back.
-                            if (w != null && !((Component)s).gameObject.activeInHierarchy)
+                            if (w != null && !s.gameObject.activeInHierarchy)
                                 Sleep(s);
                         }
-                        else if (w.Asleep && ((Component)s).gameObject.activeInHierarchy)
+                        else if (w.Asleep && s.gameObject.activeInHierarchy)
                         {
                             // A known asleep socket that is active again is woken, in case neither
                             // a spawn hook nor the poll caught it.
@@ -606,7 +606,7 @@ namespace MagSlide
             {
                 Collider c = cols[i];
                 if (c == null) continue;
-                try { if (c.enabled && ((Component)c).gameObject.activeInHierarchy) n++; }
+                try { if (c.enabled && c.gameObject.activeInHierarchy) n++; }
                 catch { }
             }
             return n;
@@ -698,11 +698,11 @@ namespace MagSlide
 
                 // These are the socket's own sets, so clearing them here changes what the game's
                 // socket believes it is hovering.
-                Il2CppSystem.Collections.Generic.HashSet<Plug> hp = ((Socket)s)._hoveredPlugs;
+                Il2CppSystem.Collections.Generic.HashSet<Plug> hp = s._hoveredPlugs;
                 if (hp != null && hp.Count > 0)
                 {
                     Plug locked = null;
-                    try { locked = ((Socket)s).LockedPlug; }
+                    try { locked = s.LockedPlug; }
                     catch { }
 
                     // The set is copied before any exit runs, since OnPlugExit may remove entries
@@ -723,7 +723,7 @@ namespace MagSlide
                         if (locked != null && p.Pointer == locked.Pointer) continue; // the live insert, not stale
 
                         // The socket's own exit handler.
-                        try { ((Socket)s).OnPlugExit(p); n++; }
+                        try { s.OnPlugExit(p); n++; }
                         catch { }
                         // If the exit did not remove the entry, remove it ourselves.
                         try { if (hp.Contains(p)) hp.Remove(p); }
@@ -734,7 +734,7 @@ namespace MagSlide
                 // Drop the socket's cached plug stays as well.
                 try
                 {
-                    Il2CppSystem.Collections.Generic.List<Plug> stays = ((Socket)s)._plugStays;
+                    Il2CppSystem.Collections.Generic.List<Plug> stays = s._plugStays;
                     if (stays != null && stays.Count > 0)
                         stays.Clear();
                 }
@@ -764,7 +764,7 @@ namespace MagSlide
             plug = null;
             try
             {
-                Plug locked = ((Socket)w.Socket).LockedPlug;
+                Plug locked = w.Socket.LockedPlug;
                 // With nothing locked, the last mag seen is returned, which lets eject and host
                 // restore code reach a mag that just left the well.
                 if (locked == null) return w.LastMag;
@@ -787,7 +787,7 @@ namespace MagSlide
             // Wake resets it.
             if (w.PistolFlag >= 0) return w.PistolFlag == 1;
 
-            int flag = 0;
+            int pistol = 0;
             try
             {
                 Gun gun = w.Socket.gun;
@@ -798,9 +798,9 @@ namespace MagSlide
                     {
                         // When the gun has a weapon slot, the lowest bit of its slot type decides,
                         // and the size fallback below is not used.
-                        flag = ((int)slot.slotType & 1) != 0 ? 1 : 0;
-                        w.PistolFlag = flag;
-                        return flag == 1;
+                        pistol = ((int)slot.slotType & 1) != 0 ? 1 : 0;
+                        w.PistolFlag = pistol;
+                        return pistol == 1;
                     }
                 }
             }
@@ -817,15 +817,15 @@ namespace MagSlide
                     // Fallback: the box around all of the gun's colliders. Example: 0.25 × 0.15 ×
                     // 0.04 m has a longest side of 0.25, at or under 0.34, so pistol. A 0.7 m long
                     // gun is not.
-                    flag = maxDim <= 0.34f ? 1 : 0;
+                    pistol = maxDim <= 0.34f ? 1 : 0;
                 }
             }
             catch { }
 
             // Cached even when no colliders could be read, which then leaves the answer as not a
             // pistol until the next wake.
-            w.PistolFlag = flag;
-            return flag == 1;
+            w.PistolFlag = pistol;
+            return pistol == 1;
         }
 
         // True when our rail owns this gun: it has a rail, is not on the native fallback and is not a
@@ -890,7 +890,7 @@ namespace MagSlide
             {
                 Magazine mag = w.LastMag;
                 // An inactive mag, or one still inserted, is not a loose ejected mag.
-                if (mag == null || !((Component)mag).gameObject.activeInHierarchy || mag.isMagazineInserted)
+                if (mag == null || !mag.gameObject.activeInHierarchy || mag.isMagazineInserted)
                     return false;
                 AmmoPlug plug = mag.magazinePlug;
 
@@ -917,7 +917,7 @@ namespace MagSlide
                 // The well axis is taken as the socket's negative right axis, the same axis
                 // Geom.Axial measures along. A dot product above 0.7 means the axis is within
                 // about 45.6° of straight up.
-                Vector3 ax = -((Component)w.Socket).transform.right;
+                Vector3 ax = -w.Socket.transform.right;
                 if (Vector3.Dot(ax, Vector3.up) > GentleUpLimit) return false;   // not the side-eject direction: leave it
 
                 // Give the mag the gun's own motion at its centre of mass, dropping the eject push.
@@ -1301,7 +1301,7 @@ namespace MagSlide
             {
                 AmmoPlug plug = w.KeptPlug;
                 if (plug == null || !plug._isLocked) return false;
-                Plug locked = ((Socket)w.Socket).LockedPlug;
+                Plug locked = w.Socket.LockedPlug;
                 return locked != null && locked.Pointer == w.KeptPlugPtr;
             }
             catch { return false; }
@@ -1708,13 +1708,13 @@ namespace MagSlide
         {
             float now = Rails.Now;
             Plug locked = null;
-            try { locked = ((Socket)w.Socket).LockedPlug; } catch { }
+            try { locked = w.Socket.LockedPlug; } catch { }
             // While the rail owns an empty or riding well the game's own catch is kept off; it is
             // on otherwise, so a loaded gun still sees a new mag (the swap and its guard).
             if (!w.ForeignSystem)
                 SetTrigger(w, !(Prefs.Slide != null && Prefs.Slide.Value && RailOwns(w) && (locked == null || w.Rail != null)), EngagedRadius(w));
             int hovered = 0;
-            try { hovered = ((Socket)w.Socket)._hoveredPlugs.Count; } catch { }
+            try { hovered = w.Socket._hoveredPlugs.Count; } catch { }
             if (!w.PlugCaptured || hovered > 0) w.CapturedIdleSince = 0f;
             else if (w.CapturedIdleSince <= 0f) w.CapturedIdleSince = now;
             if (w.PlugCaptured && (now - w.CapturedAt > CapturedMaxAge || (w.CapturedIdleSince > 0f && now - w.CapturedIdleSince > CapturedIdleClear)))
@@ -1884,7 +1884,7 @@ namespace MagSlide
             // reading it throws, and the whole report becomes "?" on an outer failure.
             try
             {
-                Plug lockedPlug = ((Socket)w.Socket).LockedPlug;
+                Plug lockedPlug = w.Socket.LockedPlug;
                 // Only a locked plug counts as loaded. LastMag is not used here.
                 if (lockedPlug == null) return "well is empty";
                 AmmoPlug plug = lockedPlug.TryCast<AmmoPlug>();
@@ -1927,13 +1927,13 @@ namespace MagSlide
                         int on = 0, tot = 0;
                         try
                         {
-                            Il2CppArrayBase<Collider> gs = ((Component)g).GetComponents<Collider>();
+                            Il2CppArrayBase<Collider> gs = g.GetComponents<Collider>();
                             if (gs != null)
                                 for (int i = 0; i < gs.Length; i++)
                                     if (gs[i] != null && gs[i].isTrigger) { tot++; if (gs[i].enabled) on++; }
                         }
                         catch { }
-                        grip = $"grip enabled={((Behaviour)g).enabled} active={((Component)g).gameObject.activeInHierarchy} triggers={on}/{tot} on";
+                        grip = $"grip enabled={g.enabled} active={g.gameObject.activeInHierarchy} triggers={on}/{tot} on";
                     }
                 }
                 catch { }
@@ -1943,7 +1943,7 @@ namespace MagSlide
                 {
                     Grip p = plug.proxyGrip;
                     if (p != null)
-                        pg = $"proxyGrip enabled={((Behaviour)p).enabled} active={((Component)p).gameObject.activeInHierarchy}";
+                        pg = $"proxyGrip enabled={p.enabled} active={p.gameObject.activeInHierarchy}";
                 }
                 catch { }
 
@@ -2012,7 +2012,7 @@ namespace MagSlide
                     bool alive;
                     // A socket whose object is no longer in a valid scene, or whose read throws,
                     // is skipped and not counted.
-                    try { alive = ((Component)w.Socket).gameObject.scene.IsValid(); }
+                    try { alive = w.Socket.gameObject.scene.IsValid(); }
                     catch { continue; }
                     if (!alive) continue;                           // left the scene since the sweep
 
