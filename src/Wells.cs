@@ -289,7 +289,7 @@ namespace MagSlide
             // Example: at 90 fps, dt is about 0.011, so this passes roughly once every 90 frames.
             // The accumulator is set to zero rather than reduced by one second, so any overshoot
             // is dropped.
-            if (_asleepPollAccum < 1f) return;
+            if (_asleepPollAccum < AsleepPollInterval) return;
             _asleepPollAccum = 0f;
 
             // Sockets are collected first and woken after the loop, so nothing that could change
@@ -423,7 +423,7 @@ namespace MagSlide
             if (w == null) return;
             w.Faults++;
             // Example: faults 1 through 11 return here, and the twelfth drops the well.
-            if (w.Faults < 12) return;
+            if (w.Faults < FaultLimit) return;
 
             L.W($"dropping a mag well that keeps failing ('{Names.Of(w.Socket)}')");
             try { if (w.Rail != null) Rails.Release(w, "faulted"); } catch { }
@@ -657,7 +657,7 @@ namespace MagSlide
                     // The read-back runs at most every 2 s on the rail clock. If something else
                     // turned the trigger off, AppliedOn becomes false and the write below turns it
                     // on again.
-                    w.NextTrigSync = Rails.Now + 2f;
+                    w.NextTrigSync = Rails.Now + TrigSyncInterval;
                     w.AppliedOn = w.Trigger.enabled;
                 }
 
@@ -1378,7 +1378,7 @@ namespace MagSlide
                                 + $"joint={j} target-err={err * 1000f:F1}mm pull-out-started={PlugExiting(w)}");
                         }
                     }
-                    else if (now - w.KeepPendingSince > 1f)
+                    else if (now - w.KeepPendingSince > RegrabPendingMax)
                     {
                         // Example: a grab that started at 10.0 s and still has no joint at 11.01 s
                         // ends here.
@@ -1432,7 +1432,7 @@ namespace MagSlide
                         }
                         // Example: the ride started at 20.0 s; at 21.6 s it ends as unfinished.
                         // Until then the hand's target follows the mag out each tick.
-                        if (now - w.KeptEjectAt > 1.5f) broke = "the mag release never finished";
+                        if (now - w.KeptEjectAt > KeepEjectTimeout) broke = "the mag release never finished";
                         else Grips.RideProxyTarget(hand, grip, w.KeptMag, w.GunRb);
                     }
                     else if (w.KeptEjecting)
@@ -1484,7 +1484,7 @@ namespace MagSlide
                     if (took) LearnGunHold(w, hand);
                     broke = took ? "the gun's own mag hold took the hand" : "the hand took hold of something else";
                 }
-                else if (Grips.GripForce(hand) < 0.15f)
+                else if (Grips.GripForce(hand) < KeepReleaseGrip)
                     broke = "let go";
 
                 // Skipped when there is no controller reference.
@@ -1495,7 +1495,7 @@ namespace MagSlide
                         // The controller point saved when the keep began, compared with the kept
                         // body. Example: 0.25 m gives "hand pulled 25 cm away".
                         float gap = Vector3.Distance(w.KeptCtrl.TransformPoint(w.KeptCtrlOff), w.KeptRb.position);
-                        if (gap > 0.2f) broke = $"hand pulled {gap * 100f:F0} cm away";
+                        if (gap > KeepSlip) broke = $"hand pulled {gap * 100f:F0} cm away";
                     }
                     catch { }
                 }
@@ -1555,7 +1555,7 @@ namespace MagSlide
                 // Falls back to grabbing the mag's own grip only when all hold: the ride was an
                 // eject, the hand still grips at 0.15 or more, it is empty, and the mag is no
                 // longer inserted.
-                if (!inHand && ejecting && hand != null && km != null && Grips.GripForce(hand) >= 0.15f && Grips.HandEmpty(hand))
+                if (!inHand && ejecting && hand != null && km != null && Grips.GripForce(hand) >= KeepReleaseGrip && Grips.HandEmpty(hand))
                 {
                     // The game's hand-off did not take: grab the mag's own grip instead.
                     bool free = false;
@@ -1565,7 +1565,7 @@ namespace MagSlide
                     if (L.Tracing) L.T($"KEEP     '{Names.Of(w.Socket)}' the game's hand-off did not take; took the mag ourselves={inHand}");
                 }
                 // a mag now in the hand ignores release clicks for a moment
-                if (inHand) w.NoClickUntil = Rails.Now + 0.75f;
+                if (inHand) w.NoClickUntil = Rails.Now + EjectNoClick;
                 if (L.Tracing) L.T($"KEEP     '{Names.Of(w.Socket)}' mag came out; in your hand={inHand}");
                 return;
             }
@@ -1575,7 +1575,7 @@ namespace MagSlide
             EndKeep(w, "the mag came out", false, true);
             if (hand == null || mag == null) return;
             // A grip under 0.15 counts as a throw or a drop, so the mag keeps its own motion.
-            if (Grips.GripForce(hand) < 0.15f) return;          // a thrown mag keeps its own throw
+            if (Grips.GripForce(hand) < KeepReleaseGrip) return;          // a thrown mag keeps its own throw
             AmmoPlug plug = null;
             try { plug = mag.magazinePlug; } catch { }
             InteractableHost host = null;
@@ -1584,7 +1584,7 @@ namespace MagSlide
             // guard below is set only if the grab took.
             bool got = Grips.ForceGrab(mag, host, hand);
             // a mag now in the hand ignores release clicks for a moment
-            if (got) w.NoClickUntil = Rails.Now + 0.75f;
+            if (got) w.NoClickUntil = Rails.Now + EjectNoClick;
             if (L.Tracing) L.T($"KEEP     '{Names.Of(w.Socket)}' mag came out; in your hand={got}");
         }
 
