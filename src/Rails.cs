@@ -1054,7 +1054,7 @@ internal static partial class Rails
             LatchTime = Now,
             LatchT = t,
             LastT = t,
-            Bottom = Mathf.Min(0f, t) - 0.04f,
+            Bottom = Mathf.Min(0f, t) - PullOffBelow,
             FromEject = fromEject,
         };
 
